@@ -1,0 +1,10 @@
+using System.Net.Sockets;
+
+
+namespace SolsaVan.Net
+{
+    internal partial class NonBlockingTextTcpSocketServer : TextTcpSocket 
+    {
+        
+    }
+}

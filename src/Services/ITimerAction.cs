@@ -1,0 +1,11 @@
+namespace SolsaVan.Services
+{
+    public interface ITimerAction
+    {
+        string Name { get; }
+        /// <summary>
+        /// Expected to run quickly
+        /// </summary>
+        void DoTimerAction();
+    }
+}

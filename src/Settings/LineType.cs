@@ -1,0 +1,11 @@
+namespace SolsaVan.Settings
+{
+    public enum LineType
+    {
+        Blank,
+        Comment,
+        Section,
+        Setting,
+        Invalid
+    }
+}

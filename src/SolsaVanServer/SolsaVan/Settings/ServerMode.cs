@@ -1,0 +1,9 @@
+namespace SolsaVan.Controllers
+{
+    public enum ServerMode
+    {
+        OK,
+        FirstRun,
+        NeedsMigrate
+    }
+}
