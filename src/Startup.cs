@@ -6,7 +6,6 @@ using System.Net;
 using System.Threading;
 using SolsaVan.Database;
 using SolsaVan.Licensing;
-using SolsaVan.Middleware;
 
 using PriraTor.AuthorityServer.LineItems.EntityFramework;
 using PriraTor.AuthorityServer.Middleware;
@@ -16,7 +15,7 @@ using SolsaVan.Settings;
 using System.Text;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Authentication;
-using ConfigurationClasses;
+using PriraTor.AuthorityServer.ConfigurationClasses;
 using PriraTor.AuthorityServer.LineItems;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Builder;

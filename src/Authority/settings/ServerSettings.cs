@@ -29,8 +29,8 @@ namespace SolsaVan.Settings
         {
             LoadOverrideConfig();
 
-            Load(ConfigFilePath);
             CopyConfigFromTemplate();
+            Load(ConfigFilePath);
 
             if (null == GetSection(SERVER_SECTION))
             {

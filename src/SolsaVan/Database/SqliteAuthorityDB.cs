@@ -3133,6 +3133,38 @@ namespace SolsaVan.Database
         }
 
 
+        /// <summary>
+        /// Clears the ID counter request entries of earlier days, which IncrementIDCounter no longer looks at
+        /// </summary>
+        public void ClearExpiredIDCounterEntries()
+        {
+            var counters = GetAllIDCounters();
+
+            using (var transaction = Connection.BeginTransaction())
+            {
+                try
+                {
+                    using (var cmd = Connection.CreateCommand())
+                    {
+                        cmd.Transaction = transaction;
+
+                        foreach (var counter in counters)
+                        {
+                            cmd.CommandText = "DELETE FROM " + QuoteIdentifier(GetIDCounterTableName(counter.CounterName)) + " WHERE DATE(RequestDate, 'localtime') < DATE('now', 'localtime')";
+                            cmd.ExecuteNonQuery();
+                        }
+                    }
+
+                    transaction.Commit();
+                }
+                catch (Exception ex)
+                {
+                    _logger.Error(ex, "Error clearing expired ID counter entries");
+                    transaction.Rollback();
+                }
+            }
+        }
+
         #endregion
 
         #region IDisposable

@@ -37,7 +37,7 @@ namespace SolsaVan.Controllers
             var client_network_keys = new[] { grab_request.NetworkKey };
 
             var granted = false;
-            var message = _licenseManager.GrabLicense(renew, client_network_keys, client, out granted);
+            var message = _licenseManager.GrabLicense(renew, client_network_keys, client, ref granted);
 
             if (granted)
                 return WebApiResult<ClientDetails>.Success(client);

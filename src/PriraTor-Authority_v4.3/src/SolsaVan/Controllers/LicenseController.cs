@@ -1,4 +1,3 @@
-using PriraTor.UTCTimeReferences;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using System;
@@ -8,7 +7,6 @@ using SolsaVan.Licensing;
 using System.IO;
 using SolsaVan.Database;
 using SolsaVan.Settings;
-using SolsaVan.Utils;
 using PriraTor.AuthorityServer.Utils;
 using NLog;
 using PriraTor.AuthorityServer.Contracts.Models;

@@ -1,0 +1,6 @@
+namespace PriraTor.AuthorityServer.LineItems
+{
+    public interface ILineItemsRepository
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace SolsaVan.Exceptions
+{
+    public class NotFoundException : Exception
+    {
+        public NotFoundException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,138 @@
+using NLog;
+using System;
+using System.IO;
+using System.IO.Compression;
+
+namespace PriraTor.AuthorityServer.Utils
+{
+    public static class FileAndFolderHelper
+    {
+        private static readonly ILogger _logger = LogManager.GetCurrentClassLogger();
+        private const string LONG_PATH_PREFIX = @"\\?\";
+        private const string ZIP_EXTENSION = ".zip";
+
+        /// <summary>
+        /// A new, empty temporary folder
+        /// </summary>
+        public static string GetTempPath()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        }
+
+        /// <summary>
+        /// Windows needs the \\?\ prefix for paths longer than MAX_PATH; other systems take the path as it is
+        /// </summary>
+        public static string AddLongPathPrefix(string path)
+        {
+            if (Path.DirectorySeparatorChar != '\\' || path.StartsWith(LONG_PATH_PREFIX) || path.StartsWith(@"\\"))
+            {
+                return path;
+            }
+            return LONG_PATH_PREFIX + Path.GetFullPath(path);
+        }
+
+        public static DirectoryInfo CreateDirectoryInfoWithLongPathName(string path)
+        {
+            return new DirectoryInfo(AddLongPathPrefix(path));
+        }
+
+        public static string CreateZipFileName(string archiveFolderName)
+        {
+            return archiveFolderName + ZIP_EXTENSION;
+        }
+
+        public static void DeleteFolder(DirectoryInfo folder)
+        {
+            try
+            {
+                if (folder.Exists)
+                {
+                    folder.Delete(true);
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Could not delete folder '{0}'", folder.FullName);
+            }
+        }
+
+        public static void DeleteFile(FileInfo file)
+        {
+            try
+            {
+                if (file.Exists)
+                {
+                    file.Delete();
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Could not delete file '{0}'", file.FullName);
+            }
+        }
+
+        /// <summary>
+        /// Copies a folder and all that it holds; returns the errors met, '|' separated
+        /// </summary>
+        public static string CopyAll(DirectoryInfo source, DirectoryInfo target)
+        {
+            string errors = "";
+            Directory.CreateDirectory(target.FullName);
+            foreach (FileInfo file in source.GetFiles())
+            {
+                errors += CopyFile(file, target);
+            }
+            foreach (DirectoryInfo sub_folder in source.GetDirectories())
+            {
+                errors += CopyAll(sub_folder, new DirectoryInfo(Path.Combine(target.FullName, sub_folder.Name)));
+            }
+            return errors;
+        }
+
+        /// <summary>
+        /// Copies a file into a folder; returns the error met, if any
+        /// </summary>
+        public static string CopyFile(FileInfo source, DirectoryInfo targetFolder)
+        {
+            try
+            {
+                Directory.CreateDirectory(targetFolder.FullName);
+                source.CopyTo(Path.Combine(targetFolder.FullName, source.Name), true);
+                return "";
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Could not copy '{0}' to '{1}'", source.FullName, targetFolder.FullName);
+                return "Could not copy " + source.FullName + ": " + ex.Message + " | ";
+            }
+        }
+
+        public static void ExtractLongFolderZipFiles(ZipArchive archive, string destinationFolder)
+        {
+            using (archive)
+            {
+                foreach (ZipArchiveEntry entry in archive.Entries)
+                {
+                    string path = Path.GetFullPath(Path.Combine(destinationFolder, entry.FullName));
+                    if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\"))
+                    {
+                        Directory.CreateDirectory(AddLongPathPrefix(path));
+                        continue;
+                    }
+                    Directory.CreateDirectory(AddLongPathPrefix(Path.GetDirectoryName(path)));
+                    entry.ExtractToFile(AddLongPathPrefix(path), true);
+                }
+            }
+        }
+
+        public static DirectoryInfo UnzipInTempDirectory(byte[] zipBytes)
+        {
+            string temp_path = GetTempPath();
+            using (var stream = new MemoryStream(zipBytes))
+            {
+                ExtractLongFolderZipFiles(new ZipArchive(stream, ZipArchiveMode.Read), temp_path);
+            }
+            return CreateDirectoryInfoWithLongPathName(temp_path);
+        }
+    }
+}
