@@ -104,6 +104,7 @@ namespace PriraTor.AuthorityServer
                               });
 
             LicenseServer licenseServer = provider.GetService<LicenseServer>();
+            provider.GetService<TimerManager>();
 
             app.UseAuthentication();
 
@@ -152,10 +153,10 @@ namespace PriraTor.AuthorityServer
             services.AddScoped<TimedResetIDCounterManager>();
             services.AddSingleton<DbMigrator>();
             services.AddSingleton<LicenseServer>();
-            services.AddScoped<IDCountersTimerAction>();
-            services.AddScoped<ResourceLockTimerAction>();
-            services.AddScoped<ThroughputMonthlyReport>();
-            services.AddScoped<ThroughputQuotaAlert>();
+            services.AddScoped<ITimerAction, IDCountersTimerAction>();
+            services.AddScoped<ITimerAction, ResourceLockTimerAction>();
+            services.AddScoped<ITimerAction, ThroughputMonthlyReport>();
+            services.AddScoped<ITimerAction, ThroughputQuotaAlert>();
 
             services.AddCors();
             

@@ -30,6 +30,7 @@ namespace PriraTor.AuthorityServer.Tests
         public int WebPort { get; }
         public int LicensePort { get; }
         public ServerSettings Settings { get; private set; }
+        public IServiceProvider Services => _host.Services;
         private IWebHost _host;
 
         public ServerFixture()
