@@ -1288,7 +1288,7 @@ namespace SolsaVan.Database
 
                             foreach (var claim in claims)
                             {
-
+                                cmd.Parameters.Clear();
                                 cmd.CommandText = @"INSERT INTO ResourceLocks (Resource, ResourceID, User, Machine, Expires) 
                                                 VALUES (@resource, @resource_id, @user, @machine, @expires)";
                                 cmd.Parameters.AddWithValue("@resource", claim.Resource);

@@ -44,6 +44,10 @@ namespace SolsaVan.IDCounters
             _logger.Info("Resetting timed ID counter '{0}' to {1}", counter.CounterName, timed_counter.OriginalValue);
             counter.CurrentValue = timed_counter.OriginalValue;
             var new_counter = _db.ArchiveIDCounterTable(counter);
+            if (new_counter == null)
+            {
+                throw new ArgumentException("Could not archive ID counter: " + counter.CounterName);
+            }
 
             timed_counter = _db.GetTimedResetIDCounter(new_counter.ID);
             timed_counter.ResetCount++;

@@ -126,7 +126,7 @@ namespace SolsaVan.ConfigProfiles
                             f => string.Equals(f.FileName, WORKSTATION_LICENSE_FILE, StringComparison.InvariantCultureIgnoreCase));
                         foreach (var license_file in license_files_for_config_profile)
                         {
-                            if (license_file.FilePath.Split('\\').Length == 2  // this ensures the license is being returned at the root level
+                            if (license_file.FilePath.Split(Path.DirectorySeparatorChar).Length == 2  // this ensures the license is being returned at the root level
                                 && (!configProfileUpdate.Files.Contains(license_file.FilePath)))
                             {
                                 configProfileUpdate.Files.Add(license_file.FilePath);

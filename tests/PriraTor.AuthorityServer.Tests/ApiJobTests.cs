@@ -1,0 +1,187 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace PriraTor.AuthorityServer.Tests
+{
+    [Collection("Server")]
+    public class ApiJobTests
+    {
+        private readonly ServerFixture _server;
+        private readonly HttpClient _ann;
+        private readonly string _id = Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        public ApiJobTests(ServerFixture server)
+        {
+            _server = server;
+            _ann = server.Client("ann");
+        }
+
+        private HttpResponseMessage Send(HttpMethod method, string url, object body = null)
+        {
+            return _ann.SendAsync(new HttpRequestMessage(method, url) { Content = body == null ? new StringContent("") : ServerFixture.Json(body) }).Result;
+        }
+
+        private static object Lock(string id, string user) => new { resource = "doc", id, user, machine = user + "-pc", length = 60 };
+
+        private string Locks() => _ann.GetStringAsync("api/v1/locks").Result;
+
+        [Fact]
+        public void LockHeldByOneUserIsRefusedToAnotherUntilReleased()
+        {
+            Assert.Equal(HttpStatusCode.Created, Send(HttpMethod.Post, "api/v1/locks/lock", Lock(_id, "ann")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Send(HttpMethod.Post, "api/v1/locks/lock", Lock(_id, "bob")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Send(HttpMethod.Post, "api/v1/locks/release", Lock(_id, "bob")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Post, "api/v1/locks/release", Lock(_id, "ann")).StatusCode);
+            Assert.Equal(HttpStatusCode.Created, Send(HttpMethod.Post, "api/v1/locks/lock", Lock(_id, "bob")).StatusCode);
+            Assert.Contains($"\"id\":\"{_id}\",\"user\":\"bob\"", Locks());
+        }
+
+        [Fact]
+        public void LockAllTakesAllOrNoneAndReleaseManyFreesThem()
+        {
+            Send(HttpMethod.Post, "api/v1/locks/lock", Lock(_id + "a", "ann"));
+            var refused = Send(HttpMethod.Post, "api/v1/locks/lock-all", new[] { Lock(_id + "b", "bob"), Lock(_id + "a", "bob") });
+            Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+            Assert.DoesNotContain(_id + "b", Locks());
+
+            var many = ServerFixture.Read(Send(HttpMethod.Post, "api/v1/locks/lock-many", new[] { Lock(_id + "a", "bob"), Lock(_id + "c", "bob") }));
+            Assert.Equal(new[] { false, true }, many.Select(l => (bool)l["locked"]));
+
+            var all = new[] { Lock(_id + "b", "bob"), Lock(_id + "d", "bob") };
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Post, "api/v1/locks/lock-all", all).StatusCode);
+            Assert.Contains(_id + "d", Locks());
+            Send(HttpMethod.Post, "api/v1/locks/release-many", all);
+            Assert.DoesNotContain(_id + "b", Locks());
+            Assert.DoesNotContain(_id + "d", Locks());
+        }
+
+        private JToken Increment(string name, string request_id)
+        {
+            return ServerFixture.Read(Send(HttpMethod.Put, "api/v1/counters/increment", new { counterName = name, user = "ann", machine = "pc", requestID = request_id }));
+        }
+
+        [Fact]
+        public void IncrementGivesPrefixedPaddedValueOncePerRequestAndDay()
+        {
+            string name = "C" + _id;
+            Send(HttpMethod.Post, "api/v1/counters", new { counterName = name, prefix = "T-", paddingWidth = 4, step = 1 });
+            Assert.Equal("T-0001", (string)Increment(name, "r1")["outputValue"]);
+            Assert.Equal("T-0001", (string)Increment(name, "r1")["outputValue"]);
+            Assert.Equal("T-0002", (string)Increment(name, "r2")["outputValue"]);
+            Assert.Contains("No such ID counter", (string)Increment("NONE" + _id, "r1")["errorMessage"]);
+        }
+
+        [Fact]
+        public void ForceResetRestartsTimedCounter()
+        {
+            string name = "D" + _id;
+            int id = (int)ServerFixture.Read(Send(HttpMethod.Post, "api/v1/counters", new { counterName = name, counterType = 2, prefix = "", paddingWidth = 1, step = 1 }))["id"];
+            Send(HttpMethod.Post, "api/v1/counters/timed", new { idCounterID = id, originalValue = 50, resetDate = new DateTime(2030, 1, 1), resetPeriod = "Weekly" });
+            Assert.Equal("1", (string)Increment(name, "r1")["outputValue"]);
+
+            var reset = ServerFixture.Read(Send(HttpMethod.Post, $"api/v1/counters/timed/forcereset/{id}"));
+            Assert.Equal(1, (int)reset["resetCount"]);
+            Assert.Equal(new DateTime(2030, 1, 8), (DateTime)reset["resetDate"]);
+            Assert.Equal("51", (string)Increment(name, "r2")["outputValue"]);
+
+            // the day's archive table exists already
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Post, $"api/v1/counters/timed/forcereset/{(int)reset["idCounterID"]}").StatusCode);
+        }
+
+        private static byte[] Zip(params string[] paths)
+        {
+            var stream = new MemoryStream();
+            using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
+            {
+                foreach (var path in paths)
+                {
+                    var entry = zip.CreateEntry(path);
+                    entry.LastWriteTime = new DateTimeOffset(2020, 1, 1, 0, 0, 0, TimeSpan.Zero);
+                    using (var writer = new StreamWriter(entry.Open())) writer.Write(path);
+                }
+            }
+            return stream.ToArray();
+        }
+
+        private string[] Updates(string name, DateTime newer_than)
+        {
+            var answer = ServerFixture.Read(Send(HttpMethod.Post, "api/v1/config/updates", new { profileNames = new[] { name }, newerThan = newer_than }));
+            return answer[0]["files"].Select(f => (string)f).OrderBy(f => f).ToArray();
+        }
+
+        [Fact]
+        public void ImportedProfileIsListedServedAndUpdatedWithoutExcludedFolders()
+        {
+            string name = "p" + _id, other = "q" + _id;
+            var zip = new ByteArrayContent(Zip("PriraTor.lic", "PriraTor.cfg", "Sub/a.txt", "Sub/PriraTor.lic", "Logs/x.log", "Backups/b.txt", "lock.timestamp"));
+            zip.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/zip");
+            Assert.Equal(HttpStatusCode.OK, _ann.PostAsync("api/v1/config/profiles/" + name, zip).Result.StatusCode);
+            Assert.Equal(HttpStatusCode.OK, _ann.PostAsync("api/v1/config/profiles/" + other, zip).Result.StatusCode);
+
+            var files = ServerFixture.Read(_ann.GetAsync("api/v1/config/profiles").Result)[name];
+            Assert.Equal(4, files.Count());
+            Assert.Equal("Sub/a.txt", _ann.GetStringAsync($"profiles/{name}/Sub/a.txt").Result);
+
+            string lic = Path.Combine(name, "PriraTor.lic");
+            Assert.Equal(new[] { lic }, Updates(name, new DateTime(2099, 1, 1)));
+            File.SetLastWriteTimeUtc(Path.Combine(_server.Settings.ConfigProfileRoot, name, "Sub", "a.txt"), new DateTime(2098, 1, 1));
+            Send(HttpMethod.Put, "api/v1/config/profiles");
+            Assert.Equal(new[] { lic, Path.Combine(name, "Sub", "a.txt") }, Updates(name, new DateTime(2097, 1, 1)));
+            Assert.Contains("does not exist", (string)ServerFixture.Read(Send(HttpMethod.Post, "api/v1/config/updates", new { profileNames = new[] { "none" + _id } }))[0]["errorMessage"]);
+
+            Assert.Contains("already in use", (string)ServerFixture.Read(Send(HttpMethod.Put, "api/v1/config/profiles/" + name, other))["errorMessage"]);
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "api/v1/config/profiles/" + name, "r" + _id).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, "api/v1/config/profiles/" + other).StatusCode);
+            var profiles = ServerFixture.Read(_ann.GetAsync("api/v1/config/profiles").Result);
+            Assert.True(profiles["r" + _id] != null && profiles[name] == null && profiles[other] == null);
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Delete, "api/v1/config/profiles/" + other).StatusCode);
+        }
+
+        [Fact]
+        public void AuditReportAndCsvCoverTheirDateRange()
+        {
+            string machine = "PC" + _id;
+            var now = DateTimeOffset.UtcNow;
+            _server.Client().PostAsync("api/v1/licensing/GetFile", ServerFixture.Json(new { computerName = machine, domainName = "dom", userName = "u", connectedSince = now, lastCheck = now })).Wait();
+
+            Assert.Contains(machine, _ann.GetStringAsync("api/v1/audit/license-request-logs").Result);
+            var today = new { startDate = DateTime.UtcNow.AddDays(-1), endDate = DateTime.UtcNow.AddDays(1), take = 1000 };
+            var line = ServerFixture.Read(Send(HttpMethod.Post, "api/v1/audit/license-request-logs/report", today)).First(l => (string)l["machineName"] == machine);
+            Assert.Equal("ERROR", (string)line["type"]);
+            var past = new { startDate = new DateTime(2000, 1, 1), endDate = new DateTime(2000, 2, 1), take = 1000 };
+            Assert.DoesNotContain(machine, Send(HttpMethod.Post, "api/v1/audit/license-request-logs/report", past).Content.ReadAsStringAsync().Result);
+            Assert.Contains(machine, Send(HttpMethod.Post, "api/v1/audit/statistics", today).Content.ReadAsStringAsync().Result);
+
+            string csv(string start, string end) => _server.Client().GetStringAsync($"api/v1/audit/report/csv?startDate={start}&endDate={end}&take=1000").Result;
+            Assert.Contains($"ERROR,,No License,0,0,{machine},dom,u,", csv(DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd"), DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd")));
+            Assert.DoesNotContain(machine, csv("2000-01-01", "2000-02-01"));
+
+            Directory.CreateDirectory(_server.Settings.LogFolderPath); // the server's file log makes it
+            Assert.True((long)ServerFixture.Read(_ann.GetAsync("api/v1/audit/status").Result)["auditDatabaseFileSize"] > 0);
+        }
+
+        [Fact]
+        public void UserSettingsRoundTripPerUser()
+        {
+            string one = "one" + _id, two = "two" + _id;
+            Send(HttpMethod.Post, "api/v1/usersettings", new { username = one, name = "theme", value = "dark" });
+            var set = ServerFixture.Read(Send(HttpMethod.Post, "api/v1/usersettings", new { username = one, name = "theme", value = "light" }));
+            Assert.Equal("true", Send(HttpMethod.Post, "api/v1/usersettings/Settings", new { username = two, names = new[] { "a", "theme" }, value = "1" }).Content.ReadAsStringAsync().Result);
+
+            var mine = ServerFixture.Read(_ann.GetAsync("api/v1/usersettings/" + one).Result);
+            Assert.Equal("theme=light", string.Join(";", mine.Select(s => $"{s["name"]}={s["value"]}")));
+            var theirs = ServerFixture.Read(_ann.GetAsync("api/v1/usersettings/" + two).Result);
+            Assert.Equal("a=1;theme=1", string.Join(";", theirs.Select(s => $"{s["name"]}={s["value"]}")));
+
+            Assert.Equal(HttpStatusCode.NoContent, Send(HttpMethod.Delete, "api/v1/usersettings/" + set["id"]).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Delete, "api/v1/usersettings/" + set["id"]).StatusCode);
+            Assert.Equal("[]", _ann.GetStringAsync("api/v1/usersettings/" + one).Result);
+        }
+    }
+}
