@@ -80,7 +80,7 @@ namespace PriraTor.AuthorityServer.Utils
             Directory.CreateDirectory(target.FullName);
             foreach (FileInfo file in source.GetFiles())
             {
-                errors += CopyFile(file, target);
+                errors += CopyFile(file, new DirectoryInfo(Path.Combine(target.FullName, file.Name)));
             }
             foreach (DirectoryInfo sub_folder in source.GetDirectories())
             {
@@ -90,19 +90,19 @@ namespace PriraTor.AuthorityServer.Utils
         }
 
         /// <summary>
-        /// Copies a file into a folder; returns the error met, if any
+        /// Copies a file to the path given (a restore gives each file item's own path); returns the error met, if any
         /// </summary>
-        public static string CopyFile(FileInfo source, DirectoryInfo targetFolder)
+        public static string CopyFile(FileInfo source, DirectoryInfo target)
         {
             try
             {
-                Directory.CreateDirectory(targetFolder.FullName);
-                source.CopyTo(Path.Combine(targetFolder.FullName, source.Name), true);
+                Directory.CreateDirectory(Path.GetDirectoryName(target.FullName));
+                source.CopyTo(target.FullName, true);
                 return "";
             }
             catch (Exception ex)
             {
-                _logger.Error(ex, "Could not copy '{0}' to '{1}'", source.FullName, targetFolder.FullName);
+                _logger.Error(ex, "Could not copy '{0}' to '{1}'", source.FullName, target.FullName);
                 return "Could not copy " + source.FullName + ": " + ex.Message + " | ";
             }
         }

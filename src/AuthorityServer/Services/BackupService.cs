@@ -181,6 +181,10 @@ namespace PriraTor.AuthorityServer.Services
                 {
                     backup.LastRunSuccessful = true;
                 }
+                else
+                {
+                    backup.LastRunSuccessful = false;
+                }
 
                 backupRun.Created = DateTime.UtcNow;
 

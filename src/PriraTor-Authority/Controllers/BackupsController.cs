@@ -157,7 +157,7 @@ namespace SolsaVan.Controllers
                 // Check to see if we need disable existing backup schedule.
                 if (BackupService.BackupHasSchedule(oldBackup))
                 {
-                    BackupService.RemoveBackupScheduleJob(updatedBackup);
+                    BackupService.RemoveBackupScheduleJob(oldBackup);
                 }
 
                 // If new backup has active backup schedule, start new background job.

@@ -98,8 +98,7 @@ namespace SolsaVan.Database
 
         public Backup GetBackup(string backupID)
         {
-            return ReadBackups("SELECT * FROM Backups WHERE ID = @id", backupID).FirstOrDefault()
-                   ?? throw new ArgumentException("No such backup: " + backupID);
+            return ReadBackups("SELECT * FROM Backups WHERE ID = @id", backupID).FirstOrDefault();
         }
 
         public Backup CreateBackup(BackupRequest backupRequest)
@@ -137,7 +136,7 @@ namespace SolsaVan.Database
                         cmd.Parameters.AddWithValue("@location", request.Location ?? ServerSettings.BackupFolderPath);
                         cmd.Parameters.AddWithValue("@configuration", ConvertBackupItemsToJson(request.Items));
                         cmd.Parameters.AddWithValue("@schedule", backup.ScheduleConfigurationJSON);
-                        cmd.Parameters.AddWithValue("@next_run", next_run == DateTime.MinValue ? next_run : next_run.ToUniversalTime());
+                        cmd.Parameters.AddWithValue("@next_run", next_run);
                         cmd.Parameters.AddWithValue("@email", request.NotificationEmailAddress ?? "");
                         cmd.Parameters.AddWithValue("@send_success", SqliteUtils.BooleanToSqlValue(request.SendSuccessEmails));
                         cmd.Parameters.AddWithValue("@run_limit", request.RunLimit);
@@ -341,7 +340,8 @@ namespace SolsaVan.Database
         }
 
         /// <summary>
-        /// The earliest next time, in local time, among the daily, weekly and monthly schedules set; DateTime.MinValue when none is
+        /// The earliest next time (the schedules are in local time; the result in UTC, as read back from the database, so that
+        /// the Quartz job names built from NextRun match) among the daily, weekly and monthly schedules set; DateTime.MinValue when none is
         /// </summary>
         public DateTime GetNextRunTime(Backup backup)
         {
@@ -368,7 +368,7 @@ namespace SolsaVan.Database
                 next_times.Add(next > now ? next : MonthlyTime(this_month.AddMonths(1)));
             }
 
-            return next_times.Count > 0 ? next_times.Min() : DateTime.MinValue;
+            return next_times.Count > 0 ? next_times.Min().ToUniversalTime() : DateTime.MinValue;
         }
 
         private List<Backup> ReadBackups(string sql, string id)
@@ -392,9 +392,9 @@ namespace SolsaVan.Database
                             Deleted = SqliteUtils.SqlValueToBoolean(reader["Deleted"], false),
                             ConfigurationJSON = SqliteUtils.SqlValueToString(reader["ConfigurationJSON"], ""),
                             ScheduleConfigurationJSON = SqliteUtils.SqlValueToString(reader["ScheduleConfigurationJSON"], ""),
-                            LastCompleted = SqliteUtils.SqlValueToDateTime(reader["LastCompleted"], DateTime.MinValue),
+                            LastCompleted = SqliteUtils.SqlValueToDateTime(reader["LastCompleted"], DateTimeOffset.MinValue.UtcDateTime),
                             LastRunSuccessful = SqliteUtils.SqlValueToBoolean(reader["LastRunSuccessful"], false),
-                            NextRun = SqliteUtils.SqlValueToDateTime(reader["NextRun"], DateTime.MinValue),
+                            NextRun = SqliteUtils.SqlValueToDateTime(reader["NextRun"], DateTimeOffset.MinValue.UtcDateTime),
                             NotificationEmailAddress = SqliteUtils.SqlValueToString(reader["NotificationEmailAddress"], ""),
                             SendSuccessEmails = SqliteUtils.SqlValueToBoolean(reader["SendSuccessEmails"], false),
                             RunLimit = SqliteUtils.SqlValueToInt32(reader["RunLimit"], 0),
