@@ -126,8 +126,8 @@ namespace SolsaVan.Licensing
         /// <param name="file_bytes"></param>
         public void AddFileToPoolDataFolder (string file_name, byte [] file_bytes)
         {
-            string folder_path = Path.GetFullPath (PoolDataFolder + "\\");
-            string target_path = Path.GetFullPath (PoolDataFolder + "\\" + file_name);
+            string folder_path = Path.GetFullPath (PoolDataFolder + Path.DirectorySeparatorChar);
+            string target_path = Path.GetFullPath (PoolDataFolder + Path.DirectorySeparatorChar + file_name);
             if (!target_path.StartsWith (folder_path, StringComparison.OrdinalIgnoreCase) ||
                 target_path.Length <= folder_path.Length)
             {
@@ -190,7 +190,7 @@ namespace SolsaVan.Licensing
                 .Where (pool => pool.License != null && pool.LicenseCount > 0 &&
                     pool.Machines.Contains (client_details.ComputerName, StringComparer.InvariantCultureIgnoreCase))
                 .Concat (pools_to_search.Where (pool => pool.Machines.Count == 0 && pool.License != null && pool.LicenseCount > 0))
-                .FirstOrDefault (pool => pool.License.IsValid() && pool.LicenseCount > pool.Clients.Count);
+                .FirstOrDefault (pool => pool.License.IsValid());
         }
 
 

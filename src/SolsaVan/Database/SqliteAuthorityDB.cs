@@ -2607,7 +2607,7 @@ namespace SolsaVan.Database
                         cmd.CommandText = @"UPDATE Pools SET Name = @name, Notes = @notes, LicenseFileName = @licenseFileName, LicenseCount = @licenseCount WHERE ID = @poolIndex";
                         cmd.Parameters.AddWithValue("@poolIndex", licensePool.PoolIndex);
                         cmd.Parameters.AddWithValue("@name", licensePool.Name);
-                        cmd.Parameters.AddWithValue("@notes", licensePool.Notes);
+                        cmd.Parameters.AddWithValue("@notes", licensePool.Notes ?? "");
                         cmd.Parameters.AddWithValue("@licenseFileName", licensePool.LicenseFileName);
                         cmd.Parameters.AddWithValue("@licenseCount", licensePool.LicenseCount);
 

@@ -149,13 +149,14 @@ namespace SolsaVan.Licensing
 
         internal string GetClientList()
         {
-            return ("GetClientList is coming soon");
+            return string.Join(",", _licensePool.Pools.SelectMany(pool => pool.Clients).Select(TcpMessage.WriteClientDetails));
         }
 
         internal string GrabLicense(bool already_connected, string[] optional_parameters, ClientDetails client_details, ref bool command_succeeded)
         {
             string result = "";
             string error_text = "";
+            command_succeeded = false;
             if (optional_parameters.Length > 0)
             {
                 var pool = _licensePool.FindPoolContainingLicense(optional_parameters[0], client_details);

@@ -93,7 +93,7 @@ namespace SolsaVan.Net
                 bytesToGet = Math.Min(_receiveBuffer.Length, avail);
 
                 //Receive some
-                bytesGot = TcpSocket.Receive(_receiveBuffer, 0, bytesToGet, SocketFlags.Partial);
+                bytesGot = TcpSocket.Receive(_receiveBuffer, 0, bytesToGet, SocketFlags.None);
 
                 if (bytesGot > 0)
                 {

@@ -173,7 +173,12 @@ namespace SolsaVan.Controllers
         public IActionResult GetLicensePool(int poolIndex)
         {
             _logger.Debug("LicenseController: GetLicensePool {0}", poolIndex);
-            throw new NotImplementedException();
+            var pool = _licenseManager.GetLicensePoolByIndex(poolIndex);
+            if (pool == null)
+            {
+                return NotFound(ActionResultErrorHelper.CreateErrorResponse(System.Net.HttpStatusCode.NotFound, $"The license pool supplied does not exist"));
+            }
+            return Ok(ConvertLicensePoolToModel(pool));
         }
 
         [Route("license-pools", Name = "LicensePools"), HttpPost, Authorize(Roles = "Admin")]
@@ -251,10 +256,15 @@ namespace SolsaVan.Controllers
 
         [Route("license-pools/{poolIndex:int:min(1)}/machines/{machineName}", Name = "GetMachineInPool")]
         [HttpGet, Authorize, ResponseCache(Location = ResponseCacheLocation.None, NoStore = true)]
-        public string GetMachineInPool(int poolIndex, string machineName)
+        public ActionResult<string> GetMachineInPool(int poolIndex, string machineName)
         {
             _logger.Debug("LicenseController: GetMachineInPool {0}, '{1}'", poolIndex, machineName);
-            throw new NotImplementedException("Not yet.");
+            var pool = _licenseManager.GetLicensePoolByIndex(poolIndex);
+            if (pool == null || pool.IndexOfMachine(machineName) == -1)
+            {
+                return NotFound(ActionResultErrorHelper.CreateErrorResponse(System.Net.HttpStatusCode.NotFound, "The machine is not in the license pool"));
+            }
+            return pool.Machines[pool.IndexOfMachine(machineName)];
         }
 
         [Route("license-pools/{poolIndex:int:min(1)}/machines/{machineName}", Name = "RemoveMachineFromPool")]
