@@ -148,18 +148,20 @@ namespace PriraTor.AuthorityServer.Tests
         {
             string machine = "PC" + _id;
             var now = DateTimeOffset.UtcNow;
+            Send(HttpMethod.Put, "api/v1/licensing/on-hold/machines/" + machine, new { machineName = machine }); // refused whatever pools other tests leave
             _server.Client().PostAsync("api/v1/licensing/GetFile", ServerFixture.Json(new { computerName = machine, domainName = "dom", userName = "u", connectedSince = now, lastCheck = now })).Wait();
+            Send(HttpMethod.Delete, "api/v1/licensing/on-hold/machines/" + machine);
 
             Assert.Contains(machine, _ann.GetStringAsync("api/v1/audit/license-request-logs").Result);
             var today = new { startDate = DateTime.UtcNow.AddDays(-1), endDate = DateTime.UtcNow.AddDays(1), take = 1000 };
             var line = ServerFixture.Read(Send(HttpMethod.Post, "api/v1/audit/license-request-logs/report", today)).First(l => (string)l["machineName"] == machine);
-            Assert.Equal("ERROR", (string)line["type"]);
+            Assert.Equal("ONHOLD", (string)line["type"]);
             var past = new { startDate = new DateTime(2000, 1, 1), endDate = new DateTime(2000, 2, 1), take = 1000 };
             Assert.DoesNotContain(machine, Send(HttpMethod.Post, "api/v1/audit/license-request-logs/report", past).Content.ReadAsStringAsync().Result);
             Assert.Contains(machine, Send(HttpMethod.Post, "api/v1/audit/statistics", today).Content.ReadAsStringAsync().Result);
 
             string csv(string start, string end) => _server.Client().GetStringAsync($"api/v1/audit/report/csv?startDate={start}&endDate={end}&take=1000").Result;
-            Assert.Contains($"ERROR,,No License,0,0,{machine},dom,u,", csv(DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd"), DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd")));
+            Assert.Contains($"ONHOLD,,No License,0,0,{machine},dom,u,", csv(DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd"), DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd")));
             Assert.DoesNotContain(machine, csv("2000-01-01", "2000-02-01"));
 
             Directory.CreateDirectory(_server.Settings.LogFolderPath); // the server's file log makes it

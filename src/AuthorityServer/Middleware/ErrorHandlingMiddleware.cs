@@ -30,6 +30,10 @@ namespace PriraTor.AuthorityServer.Middleware
             catch ( Exception ex )
             {
                 _logger.Error( ex, "Uncaught exception: " + ex.Message );
+                if ( ex is SolsaVan.Exceptions.NotFoundException || ex is SolsaVan.Exceptions.ConflictException )
+                {
+                    context.Response.StatusCode = ex is SolsaVan.Exceptions.NotFoundException ? StatusCodes.Status404NotFound : StatusCodes.Status409Conflict;
+                }
             }
         }
     }
