@@ -700,7 +700,7 @@ namespace SolsaVan.Database
 
                 using(var cmd = Connection.CreateCommand()){
 
-                    cmd.CommandText = "SELECT COUNT(*) as documents, SUM(Pages) as pages FROM " + QuoteIdentifier(counter_table) + " WHERE Timestamp >= @start_day AND Timestamp < @end_day";
+                    cmd.CommandText = "SELECT COUNT(*) as documents, IFNULL(SUM(Pages), 0) as pages FROM " + QuoteIdentifier(counter_table) + " WHERE Timestamp >= @start_day AND Timestamp < @end_day";
                     cmd.Parameters.AddWithValue("@start_day", start_day_inclusive);
                     cmd.Parameters.AddWithValue("@end_day", end_day_exclusive);
 

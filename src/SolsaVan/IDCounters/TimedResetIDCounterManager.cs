@@ -43,11 +43,14 @@ namespace SolsaVan.IDCounters
 
             _logger.Info("Resetting timed ID counter '{0}' to {1}", counter.CounterName, timed_counter.OriginalValue);
             counter.CurrentValue = timed_counter.OriginalValue;
-            var new_counter = _db.ArchiveIDCounterTable(counter);
+            var new_counter = _db.ArchiveIDCounterTable(counter) ?? throw new ArgumentException("Could not archive the table of ID counter: " + counter.CounterName);
 
             timed_counter = _db.GetTimedResetIDCounter(new_counter.ID);
             timed_counter.ResetCount++;
-            timed_counter.ResetDate = NextResetDate(timed_counter.ResetDate, timed_counter.ResetPeriod);
+            do // on to the next reset date still to come, so that a late reset is not repeated
+            {
+                timed_counter.ResetDate = NextResetDate(timed_counter.ResetDate, timed_counter.ResetPeriod);
+            } while (timed_counter.ResetDate <= DateTime.UtcNow);
             return _db.EditTimedResetIDCounter(timed_counter);
         }
 

@@ -37,14 +37,14 @@ namespace SolsaVan.Throughput
 
             foreach (var counter in _db.GetAllThroughputCounters())
             {
-                if (!counter.SendMonthlyReport || counter.MonthlyReportDay != now.Day || counter.LastMonthlyReport.Date == now.Date)
+                if (!counter.SendMonthlyReport || counter.MonthlyReportDay != now.Day || counter.LastMonthlyReport.ToLocalTime().Date == now.Date)
                 {
                     continue;
                 }
 
                 int documents = 0;
                 int pages = 0;
-                if (!_db.GetThroughputCounterStatsForTimePeriod(counter.CounterName, last_month, this_month, ref documents, ref pages))
+                if (!_db.GetThroughputCounterStatsForTimePeriod(counter.CounterName, last_month.ToUniversalTime(), this_month.ToUniversalTime(), ref documents, ref pages))
                 {
                     continue;
                 }

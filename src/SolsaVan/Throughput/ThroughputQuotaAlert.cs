@@ -1,3 +1,4 @@
+using System.Linq;
 using NLog;
 using SolsaVan.Database;
 using SolsaVan.Services;
@@ -30,7 +31,7 @@ namespace SolsaVan.Throughput
                 return;
             }
 
-            foreach (var alert in _db.GetQuotaAlerts())
+            foreach (var alert in _db.GetQuotaAlerts().Where(a => a.CurrentCount * 100 >= a.Quota * a.Threshold))
             {
                 var email = new EmailMessage(_settings)
                 {
