@@ -58,6 +58,7 @@ namespace PriraTor.AuthorityServer.Tests
             var (file, text) = Upload(3);
             int pool = Pool(file, 2);
             Assert.Equal(HttpStatusCode.NotFound, _ann.GetAsync("api/v1/licensing/license-pools/99999").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, _ann.DeleteAsync("api/v1/licensing/license-pools/99999").Result.StatusCode);
 
             using (var client = new NetLicense())
             {

@@ -30,9 +30,9 @@ namespace PriraTor.AuthorityServer.Middleware
             catch ( Exception ex )
             {
                 _logger.Error( ex, "Uncaught exception: " + ex.Message );
-                if ( ex is SolsaVan.Exceptions.NotFoundException || ex is SolsaVan.Exceptions.ConflictException )
+                if ( ex is SolsaVan.Exceptions.NotFoundException )
                 {
-                    context.Response.StatusCode = ex is SolsaVan.Exceptions.NotFoundException ? StatusCodes.Status404NotFound : StatusCodes.Status409Conflict;
+                    context.Response.StatusCode = StatusCodes.Status404NotFound;
                 }
             }
         }
