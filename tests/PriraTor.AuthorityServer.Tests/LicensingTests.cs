@@ -150,6 +150,21 @@ namespace PriraTor.AuthorityServer.Tests
         }
 
         [Fact]
+        public void HeldMachineTcpGetFileFailsWithTheHoldReason()
+        {
+            string me = Environment.MachineName;
+            Assert.Equal(HttpStatusCode.NoContent, _ann.PutAsync("api/v1/licensing/on-hold/machines/" + me, ServerFixture.Json(new { machineName = me })).Result.StatusCode);
+            var client = new NetLicense();
+            client.Initialise("localhost", _server.LicensePort);
+            bool got_file = client.GetFile();
+            client.Dispose();
+            Assert.Equal(HttpStatusCode.NoContent, _ann.DeleteAsync("api/v1/licensing/on-hold/machines/" + me).Result.StatusCode);
+
+            Assert.False(got_file);
+            Assert.StartsWith($"Cannot get license for '{me}': Machine is on hold until ", client.ErrorDescription);
+        }
+
+        [Fact]
         public void RenewMovesPoolsToTheNewFileAndDuplicateFileIsRefused()
         {
             var (old_file, _) = Upload(2);

@@ -153,7 +153,8 @@ namespace SolsaVan.Licensing
 
                                             case ServerCommands.GetFile:
                                                 (LicenseKey license_key, string error_text) = _licenseManager.GetFile(client_details, already_connected);
-                                                send_text = license_key == null ? "" : TcpMessage.WriteLicenseKey(license_key);
+                                                send_text = license_key == null ? error_text : TcpMessage.WriteLicenseKey(license_key);
+                                                command_success = license_key != null;
                                                 break;
 
                                             case ServerCommands.ListClients:
