@@ -65,6 +65,21 @@ namespace PriraTor.AuthorityServer.Tests
             Assert.Equal("before", File.ReadAllText(profile_file));
         }
 
+        [Fact]
+        public void FirstUploadRestoreSnapshotsTheDataBeforeIt()
+        {
+            string id = (string)Create("BackupUpload")["id"];
+            Assert.Equal(HttpStatusCode.OK, _client.PostAsync($"api/v1/backups/{id}/run", null).Result.StatusCode);
+            string zip = Path.Combine(_server.DataPath, "BackupUpload", (string)Runs(id).Single()["fileName"]);
+            string restorations = Path.Combine(_server.DataPath, "BackupRestorations");
+            if (Directory.Exists(restorations))
+                Directory.Delete(restorations, true);
+
+            Assert.Equal(HttpStatusCode.OK, _client.PostAsync("api/v1/backups/restore/upload/mine.zip", new ByteArrayContent(File.ReadAllBytes(zip))).Result.StatusCode);
+            using (var snapshot = ZipFile.OpenRead(Directory.GetFiles(restorations, "* Restore.zip").Single()))
+                Assert.Contains(snapshot.Entries, e => e.FullName == "Authority.cfg");
+        }
+
         private static JobKey[] Jobs(string id) => BackupService._scheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals("Backups")).Result.Where(k => k.Name.Contains(id)).ToArray();
 
         private static object Daily(TimeSpan time) => new { daily = new { time = time.ToString(@"hh\:mm\:ss") } };

@@ -309,6 +309,7 @@ namespace PriraTor.AuthorityServer.Services
 
             DirectoryInfo tempPathDirInfo = FileAndFolderHelper.CreateDirectoryInfoWithLongPathName(FileAndFolderHelper.GetTempPath());
 
+            Directory.CreateDirectory(ServerSettings.BackupRestorationFolderPath);
             string zip_path = Path.Combine(ServerSettings.BackupRestorationFolderPath, FileAndFolderHelper.CreateZipFileName(archiveFolderName));
             DirectoryInfo zipDirectory = FileAndFolderHelper.CreateDirectoryInfoWithLongPathName(zip_path);
 
