@@ -109,6 +109,13 @@ namespace PriraTor.AuthorityServer.Tests
             return stream.ToArray();
         }
 
+        private void Import(string name)
+        {
+            var zip = new ByteArrayContent(Zip("PriraTor.lic", "PriraTor.cfg", "Sub/a.txt", "Sub/PriraTor.lic", "Logs/x.log", "Backups/b.txt", "lock.timestamp"));
+            zip.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/zip");
+            Assert.Equal(HttpStatusCode.OK, _ann.PostAsync("api/v1/config/profiles/" + name, zip).Result.StatusCode);
+        }
+
         private string[] Updates(string name, DateTime newer_than)
         {
             var answer = ServerFixture.Read(Send(HttpMethod.Post, "api/v1/config/updates", new { profileNames = new[] { name }, newerThan = newer_than }));
@@ -119,10 +126,8 @@ namespace PriraTor.AuthorityServer.Tests
         public void ImportedProfileIsListedServedAndUpdatedWithoutExcludedFolders()
         {
             string name = "p" + _id, other = "q" + _id;
-            var zip = new ByteArrayContent(Zip("PriraTor.lic", "PriraTor.cfg", "Sub/a.txt", "Sub/PriraTor.lic", "Logs/x.log", "Backups/b.txt", "lock.timestamp"));
-            zip.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/zip");
-            Assert.Equal(HttpStatusCode.OK, _ann.PostAsync("api/v1/config/profiles/" + name, zip).Result.StatusCode);
-            Assert.Equal(HttpStatusCode.OK, _ann.PostAsync("api/v1/config/profiles/" + other, zip).Result.StatusCode);
+            Import(name);
+            Import(other);
 
             var files = ServerFixture.Read(_ann.GetAsync("api/v1/config/profiles").Result)[name];
             Assert.Equal(4, files.Count());
@@ -141,6 +146,26 @@ namespace PriraTor.AuthorityServer.Tests
             var profiles = ServerFixture.Read(_ann.GetAsync("api/v1/config/profiles").Result);
             Assert.True(profiles["r" + _id] != null && profiles[name] == null && profiles[other] == null);
             Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Delete, "api/v1/config/profiles/" + other).StatusCode);
+        }
+
+        [Fact]
+        public void ImportedFilesAreNewerThanASyncBeforeTheImport()
+        {
+            var synced = DateTime.UtcNow.AddSeconds(-1);
+            Import("s" + _id);
+            Assert.Equal(4, Updates("s" + _id, synced).Length);
+        }
+
+        [Fact]
+        public void MixedCaseProfileRenamesServesAndDeletesUnderItsListedName()
+        {
+            Import("G" + _id);
+            Assert.NotNull(ServerFixture.Read(_ann.GetAsync("api/v1/config/profiles").Result)["g" + _id]);
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "api/v1/config/profiles/g" + _id, "H" + _id).StatusCode);
+            string file = Updates("h" + _id, new DateTime(2000, 1, 1)).Single(f => f.EndsWith("a.txt"));
+            Assert.Equal("Sub/a.txt", _ann.GetStringAsync("profiles/" + file).Result);
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, "api/v1/config/profiles/h" + _id).StatusCode);
+            Assert.Null(ServerFixture.Read(_ann.GetAsync("api/v1/config/profiles").Result)["h" + _id]);
         }
 
         [Fact]

@@ -212,13 +212,20 @@ namespace SolsaVan.ConfigProfiles
             }
             else
             {
-                if(Directory.Exists(profile_dir.FullName))
+                DirectoryInfo found_dir = new DirectoryInfo(FindProfileDirectory(config_profile_name));
+                if(found_dir.Exists)
                 {
-                    FileAndFolderHelper.DeleteFolder(profile_dir);
+                    FileAndFolderHelper.DeleteFolder(found_dir);
                 }
                 
                 FileAndFolderHelper.CopyAll(temp_dir, profile_dir);
                 FileAndFolderHelper.DeleteFolder(new DirectoryInfo(report.TempDirectoryPath));
+            }
+
+            // The imported files arrived now, whatever their dates in the zip
+            foreach (string file in Directory.GetFiles(profile_dir.FullName, "*", SearchOption.AllDirectories))
+            {
+                File.SetLastWriteTimeUtc(file, DateTime.UtcNow);
             }
             
             report.CompletedImport = true;
@@ -233,7 +240,7 @@ namespace SolsaVan.ConfigProfiles
         /// <param name="new_config_profile_name"></param>
         public string EditConfigProfile(string config_profile_name, string new_config_profile_name)
         {
-            string found_dir = Path.Combine(ProfileRoot, config_profile_name);
+            string found_dir = FindProfileDirectory(config_profile_name);
             string renamed_found_dir = Path.Combine(ProfileRoot, new_config_profile_name);
 
             if(!Directory.Exists(found_dir))
@@ -241,7 +248,7 @@ namespace SolsaVan.ConfigProfiles
                 return config_profile_name + " does not exist";
             }
 
-            if(Directory.Exists(renamed_found_dir))
+            if(Directory.Exists(FindProfileDirectory(new_config_profile_name)))
             {
                 return new_config_profile_name + " is already in use";
             }
@@ -259,7 +266,7 @@ namespace SolsaVan.ConfigProfiles
         /// <param name="config_profile_name"></param>
         public string DeleteConfigProfile(string config_profile_name)
         {
-            string found_dir = Path.Combine(ProfileRoot, config_profile_name);
+            string found_dir = FindProfileDirectory(config_profile_name);
 
             if (!Directory.Exists(found_dir))
             {
@@ -269,6 +276,16 @@ namespace SolsaVan.ConfigProfiles
             FileAndFolderHelper.DeleteFolder(new DirectoryInfo(found_dir));
 
             return "";
+        }
+
+        /// <summary>
+        /// Finds a profile's folder without regard to case (the profiles are listed in lower case); its path under the name given when there is none
+        /// </summary>
+        /// <param name="config_profile_name"></param>
+        private string FindProfileDirectory(string config_profile_name)
+        {
+            return Directory.EnumerateDirectories(ProfileRoot).FirstOrDefault(dir => string.Equals(Path.GetFileName(dir), config_profile_name, StringComparison.InvariantCultureIgnoreCase))
+                ?? Path.Combine(ProfileRoot, config_profile_name);
         }
 
         /// <summary>
@@ -308,7 +325,7 @@ namespace SolsaVan.ConfigProfiles
                         // Check to see if any of the profiles are missing
                         foreach (var profileName in _profiles.Keys.ToList())
                         {
-                            if (!Directory.Exists(Path.Combine(ProfileRoot, profileName)))
+                            if (!Directory.Exists(FindProfileDirectory(profileName)))
                             {
                                 // Delete the profile
                                 _logger.Info("Profile directory '{0}' has been deleted, pruning it from the list", profileName);
