@@ -88,6 +88,34 @@ namespace PriraTor.AuthorityServer.Tests
             Assert.Equal("85,95,100", _server.Sql(unsent));
             Assert.Equal(0L, _server.Sql(reported));
 
+            var mails = RunTimedActionsWithSmtp("admin@localhost"); // each is sent once
+            settings.SetIntegerValue("Server", "ThroughputMonthlyReportHour", 8);
+            Assert.Equal("95,100", _server.Sql(unsent));
+            Assert.Equal(2L, _server.Sql(reported));
+            Assert.Single(mails, mail => mail.Contains("85%"));
+            Assert.Single(mails, mail => mail.Replace("=\n", "").Contains("2 documents, 7 pages"));
+            Assert.Single(mails, mail => mail.Replace("=\n", "").Contains("0 documents, 0 pages"));
+        }
+
+        [Fact]
+        public void QuotaAlertReachesEveryAlertAddress()
+        {
+            using (var scope = _server.Services.CreateScope())
+            {
+                scope.ServiceProvider.GetService<IThroughputDB>().IncrementThroughputCounter("TIMEDTWO", Documents(20, 20), true);
+            }
+
+            var mails = RunTimedActionsWithSmtp("ops@localhost;boss@localhost").Where(mail => mail.Contains("20 of 20 pages")).ToList();
+
+            Assert.Equal(3, mails.Count);
+            Assert.All(mails, mail => Assert.Contains("To: ops@localhost, boss@localhost", mail));
+            Assert.Equal(0L, _server.Sql("SELECT COUNT(*) FROM ThroughputQuotaAlerts a JOIN ThroughputCounters c ON c.ID = a.CounterID WHERE c.Name = 'TIMEDTWO' AND AlertSent = 0"));
+        }
+
+        // Two ticks with the alerts emailed to the given addresses through a loopback SMTP listener; returns the mails it took
+        private List<string> RunTimedActionsWithSmtp(string alert_email)
+        {
+            var settings = _server.Services.GetService<ServerSettings>();
             var mails = new List<string>();
             var smtp = new TcpListener(IPAddress.Loopback, 0);
             smtp.Start();
@@ -97,22 +125,17 @@ namespace PriraTor.AuthorityServer.Tests
                 settings.SmtpServer = "127.0.0.1";
                 settings.SmtpPort = ((IPEndPoint)smtp.LocalEndpoint).Port;
                 settings.SmtpFromAddress = "server@localhost";
-                settings.AlertDefaultEmail = "admin@localhost";
+                settings.AlertDefaultEmail = alert_email;
                 RunTimedActions();
-                RunTimedActions(); // each is sent once
+                RunTimedActions();
             }
             finally
             {
                 smtp.Stop();
                 settings.SmtpServer = settings.SmtpFromAddress = settings.AlertDefaultEmail = "";
                 settings.SmtpPort = 25;
-                settings.SetIntegerValue("Server", "ThroughputMonthlyReportHour", 8);
             }
-            Assert.Equal("95,100", _server.Sql(unsent));
-            Assert.Equal(2L, _server.Sql(reported));
-            Assert.Single(mails, mail => mail.Contains("85%"));
-            Assert.Single(mails, mail => mail.Replace("=\n", "").Contains("2 documents, 7 pages"));
-            Assert.Single(mails, mail => mail.Replace("=\n", "").Contains("0 documents, 0 pages"));
+            return mails;
         }
 
         private static ThroughputStatus Documents(int quota, params int[] pages)

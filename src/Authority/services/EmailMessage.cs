@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Mail;
 using System.Security;
 using System.Text;
@@ -53,7 +54,7 @@ namespace SolsaVan.Services
 
             if (_settings.EmailSettingsLookValid())
             {
-                if (false == EmailAddressLooksValid(emailAddress))
+                if (false == emailAddress.Split(',').All(EmailAddressLooksValid))
                 {
                     _logger.Error("Email address does not look valid. Cannot send message.");
                     return false;
