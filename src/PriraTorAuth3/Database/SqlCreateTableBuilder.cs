@@ -48,6 +48,7 @@ namespace SolsaVan.Database
                 theCol += col.Required ? " NOT NULL" : "";
                 theCol += col.Unique ? " UNIQUE" : "";
                 theCol += theCol == "[$$ID] INTEGER" ? "  PRIMARY KEY" : "";
+                theCol += string.IsNullOrEmpty(col.DefaultValue) ? "" : " DEFAULT " + col.DefaultValue;
                 columns.Add(theCol);
             }
             string remainStmt = " )";
@@ -73,7 +74,7 @@ namespace SolsaVan.Database
             //INSERT INTO t1 (a, b)
             //  SELECT c, d FROM t2
             string headerList = string.Join(", ", TableInfo.Columns.Select(col => "[" + col.ColumnName + "]"));
-            string insertStmt = "INSERT INTO [" + to_table + "] (" + headerList + ") SELECT " + headerList + " FROM " + from_table;
+            string insertStmt = "INSERT INTO [" + to_table + "] (" + headerList + ") SELECT " + headerList + " FROM [" + from_table + "]";
             return insertStmt;
         }
 
