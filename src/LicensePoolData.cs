@@ -350,7 +350,10 @@ namespace SolsaVan.Licensing
 
                     if(!total)
                     {
-                        MarkFileAsMissing(license_file);
+                        if (files_on_disk.Contains (license_file.FileName, StringComparer.OrdinalIgnoreCase))
+                            MarkFileAsChanged(license_file);
+                        else
+                            MarkFileAsMissing(license_file);
                     }
 
                     if (license_file.Text != null)  // only bother check if we read the file.
@@ -662,7 +665,7 @@ namespace SolsaVan.Licensing
             if (pool.LicenseCount != new_license_count || edits["license"])
             { // check there's sufficient seats to cover this change
                 int count_after_change = Pools.Where(p => p.LicenseFileName == license_file.FileName).Sum(p => p.LicenseCount);
-                count_after_change = count_after_change - pool.LicenseCount + new_license_count;
+                count_after_change = count_after_change - (pool.LicenseFileName == license_file.FileName ? pool.LicenseCount : 0) + new_license_count;
 
                 if (count_after_change > license_file.Count)
                 {

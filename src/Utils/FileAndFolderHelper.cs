@@ -107,13 +107,27 @@ namespace PriraTor.AuthorityServer.Utils
             }
         }
 
+        /// <summary>
+        /// The full path of a relative path under a folder; one that leads out of the folder is refused
+        /// </summary>
+        public static string GetPathInsideFolder(string folder, string relative_path)
+        {
+            string folder_path = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string path = Path.GetFullPath(Path.Combine(folder_path, relative_path));
+            if (!path.StartsWith(folder_path) || path.Length == folder_path.Length)
+            {
+                throw new ArgumentException("'" + relative_path + "' is not a path inside " + folder);
+            }
+            return path;
+        }
+
         public static void ExtractLongFolderZipFiles(ZipArchive archive, string destinationFolder)
         {
             using (archive)
             {
                 foreach (ZipArchiveEntry entry in archive.Entries)
                 {
-                    string path = Path.GetFullPath(Path.Combine(destinationFolder, entry.FullName));
+                    string path = GetPathInsideFolder(destinationFolder, entry.FullName);
                     if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\"))
                     {
                         Directory.CreateDirectory(AddLongPathPrefix(path));

@@ -4,7 +4,9 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using SolsaVan.ConfigProfiles;
 using Xunit;
 
 namespace PriraTor.AuthorityServer.Tests
@@ -169,6 +171,27 @@ namespace PriraTor.AuthorityServer.Tests
         }
 
         [Fact]
+        public void ProfileNamesAndZipEntriesStayInsideTheirFolders()
+        {
+            var manager = _server.Services.GetService<ConfigProfileManager>();
+            string outside = Path.Combine(_server.DataPath, "outside" + _id);
+            Directory.CreateDirectory(outside);
+            Assert.Throws<ArgumentException>(() => manager.DeleteConfigProfile("../outside" + _id));
+            Assert.True(Directory.Exists(outside));
+            Assert.Throws<ArgumentException>(() => manager.ImportConfigProfile("../imported" + _id, Zip("PriraTor.cfg")));
+            Assert.False(Directory.Exists(Path.Combine(_server.DataPath, "imported" + _id)));
+
+            Import("r" + _id);
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Put, "api/v1/config/profiles/r" + _id, "../renamed" + _id).StatusCode);
+            Assert.False(Directory.Exists(Path.Combine(_server.DataPath, "renamed" + _id)));
+
+            var zip = new ByteArrayContent(Zip("PriraTor.cfg", $"../unzipped{_id}.txt"));
+            zip.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/zip");
+            Assert.Equal(HttpStatusCode.BadRequest, _ann.PostAsync("api/v1/config/profiles/z" + _id, zip).Result.StatusCode);
+            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), $"unzipped{_id}.txt")));
+        }
+
+        [Fact]
         public void AuditReportAndCsvCoverTheirDateRange()
         {
             string machine = "PC" + _id;
@@ -185,7 +208,14 @@ namespace PriraTor.AuthorityServer.Tests
             Assert.DoesNotContain(machine, Send(HttpMethod.Post, "api/v1/audit/license-request-logs/report", past).Content.ReadAsStringAsync().Result);
             Assert.Contains(machine, Send(HttpMethod.Post, "api/v1/audit/statistics", today).Content.ReadAsStringAsync().Result);
 
-            string csv(string start, string end) => _server.Client().GetStringAsync($"api/v1/audit/report/csv?startDate={start}&endDate={end}&take=1000").Result;
+            // statistics count the records of the range only
+            string file = machine + ".lic", insert = "INSERT INTO LicenseRequestLog (Action, Message, DomainName, MachineName, UserName, LicenseFileName, LicensePoolName, Success, Created) VALUES ";
+            _server.Sql(insert + $"('CONNECT', 'old', 'd', 'OLD', 'old', '{file}', 'p', 0, '{DateTime.UtcNow.AddDays(-10):yyyy-MM-dd HH:mm:ss}'), ('CONNECT', '', 'd', 'NEW', 'new', '{file}', 'p', 1, CURRENT_TIMESTAMP)", "Audit.db");
+            var statistics = ServerFixture.Read(Send(HttpMethod.Post, "api/v1/audit/statistics", today))["licenseLogReports"].Single(r => (string)r["licenseFileName"] == file);
+            Assert.Equal("1 0 1 1 ", $"{statistics["totalConnectionAttempts"]} {statistics["failures"]} {statistics["totalMachines"]} {statistics["totalUsers"]} {statistics["topMessage"]}");
+
+            string csv(string start, string end) => _ann.GetStringAsync($"api/v1/audit/report/csv?startDate={start}&endDate={end}&take=1000").Result;
+            Assert.Equal(HttpStatusCode.Unauthorized, _server.Client().GetAsync("api/v1/audit/report/csv?startDate=2000-01-01&endDate=2100-01-01&take=10").Result.StatusCode);
             Assert.Contains($"ONHOLD,,No License,0,0,{machine},dom,u,", csv(DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd"), DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd")));
             Assert.DoesNotContain(machine, csv("2000-01-01", "2000-02-01"));
 
@@ -194,21 +224,30 @@ namespace PriraTor.AuthorityServer.Tests
         }
 
         [Fact]
-        public void UserSettingsRoundTripPerUser()
+        public void UserSettingsRoundTripForTheSignedInUserOnly()
         {
-            string one = "one" + _id, two = "two" + _id;
-            Send(HttpMethod.Post, "api/v1/usersettings", new { username = one, name = "theme", value = "dark" });
-            var set = ServerFixture.Read(Send(HttpMethod.Post, "api/v1/usersettings", new { username = one, name = "theme", value = "light" }));
-            Assert.Equal("true", Send(HttpMethod.Post, "api/v1/usersettings/Settings", new { username = two, names = new[] { "a", "theme" }, value = "1" }).Content.ReadAsStringAsync().Result);
+            var bob = _server.Client("bob");
+            string theme = "theme" + _id, other = "a" + _id;
+            Send(HttpMethod.Post, "api/v1/usersettings", new { username = "ann", name = theme, value = "dark" });
+            var set = ServerFixture.Read(Send(HttpMethod.Post, "api/v1/usersettings", new { username = "ann", name = theme, value = "light" }));
+            Assert.Equal("true", bob.PostAsync("api/v1/usersettings/Settings", ServerFixture.Json(new { username = "bob", names = new[] { other, theme }, value = "1" })).Result.Content.ReadAsStringAsync().Result);
 
-            var mine = ServerFixture.Read(_ann.GetAsync("api/v1/usersettings/" + one).Result);
-            Assert.Equal("theme=light", string.Join(";", mine.Select(s => $"{s["name"]}={s["value"]}")));
-            var theirs = ServerFixture.Read(_ann.GetAsync("api/v1/usersettings/" + two).Result);
-            Assert.Equal("a=1;theme=1", string.Join(";", theirs.Select(s => $"{s["name"]}={s["value"]}")));
+            string Settings(HttpClient client, string user) =>
+                string.Join(";", ServerFixture.Read(client.GetAsync("api/v1/usersettings/" + user).Result).Where(s => ((string)s["name"]).EndsWith(_id)).Select(s => $"{s["name"]}={s["value"]}"));
+            Assert.Equal($"{theme}=light", Settings(_ann, "ann"));
+            Assert.Equal($"{other}=1;{theme}=1", Settings(bob, "bob"));
+
+            // another user's settings are not read, written or deleted
+            Assert.Equal(HttpStatusCode.Forbidden, _ann.GetAsync("api/v1/usersettings/bob").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Send(HttpMethod.Post, "api/v1/usersettings", new { username = "bob", name = theme, value = "ann" }).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Send(HttpMethod.Post, "api/v1/usersettings/Settings", new { username = "bob", names = new[] { theme }, value = "ann" }).StatusCode);
+            var bobs = ServerFixture.Read(bob.GetAsync("api/v1/usersettings/bob").Result).First(s => (string)s["name"] == theme);
+            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Delete, "api/v1/usersettings/" + bobs["id"]).StatusCode);
+            Assert.Equal($"{other}=1;{theme}=1", Settings(bob, "bob"));
 
             Assert.Equal(HttpStatusCode.NoContent, Send(HttpMethod.Delete, "api/v1/usersettings/" + set["id"]).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Delete, "api/v1/usersettings/" + set["id"]).StatusCode);
-            Assert.Equal("[]", _ann.GetStringAsync("api/v1/usersettings/" + one).Result);
+            Assert.Equal("", Settings(_ann, "ann"));
         }
     }
 }

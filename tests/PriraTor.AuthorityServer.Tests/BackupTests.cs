@@ -9,6 +9,7 @@ using Newtonsoft.Json.Linq;
 using PriraTor.AuthorityServer.Services;
 using Quartz;
 using Quartz.Impl.Matchers;
+using SolsaVan.Settings;
 using Xunit;
 
 namespace PriraTor.AuthorityServer.Tests
@@ -34,12 +35,19 @@ namespace PriraTor.AuthorityServer.Tests
 
         private JArray Runs(string id) => (JArray)ServerFixture.Read(_client.GetAsync($"api/v1/backups/{id}/logs").Result);
 
+        // A config profile file holding "before"; returns its path
+        private string ProfileFile(string profile)
+        {
+            string profile_file = Path.Combine(_server.Settings.ConfigProfileRoot, profile, "profile.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(profile_file));
+            File.WriteAllText(profile_file, "before");
+            return profile_file;
+        }
+
         [Fact]
         public void RunZipsAllItemsAndRestoresFromRunAndFromUpload()
         {
-            string profile_file = Path.Combine(_server.Settings.ConfigProfileRoot, "BackupTest", "profile.txt");
-            Directory.CreateDirectory(Path.GetDirectoryName(profile_file));
-            File.WriteAllText(profile_file, "before");
+            string profile_file = ProfileFile("BackupTest");
             string id = (string)Create("BackupAll")["id"];
 
             var run = _client.PostAsync($"api/v1/backups/{id}/run", null).Result;
@@ -60,6 +68,7 @@ namespace PriraTor.AuthorityServer.Tests
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(_server.DataPath, "BackupRestorations"), "*.zip"));
 
             File.WriteAllText(profile_file, "after");
+            Thread.Sleep(1100); // each restore's snapshot zip is named to the second
             var upload = _client.PostAsync("api/v1/backups/restore/upload/upload.zip", new ByteArrayContent(File.ReadAllBytes(zip))).Result;
             Assert.Equal(HttpStatusCode.OK, upload.StatusCode);
             Assert.Equal("before", File.ReadAllText(profile_file));
@@ -78,6 +87,36 @@ namespace PriraTor.AuthorityServer.Tests
             Assert.Equal(HttpStatusCode.OK, _client.PostAsync("api/v1/backups/restore/upload/mine.zip", new ByteArrayContent(File.ReadAllBytes(zip))).Result.StatusCode);
             using (var snapshot = ZipFile.OpenRead(Directory.GetFiles(restorations, "* Restore.zip").Single()))
                 Assert.Contains(snapshot.Entries, e => e.FullName == "Authority.cfg");
+        }
+
+        [Fact]
+        public void RestoreWithoutItsSnapshotIsRefusedAndRunWithoutItsZipFails()
+        {
+            string profile_file = ProfileFile("BackupRefused");
+            string id = (string)Create("BackupRefused")["id"];
+            Assert.Equal(HttpStatusCode.OK, _client.PostAsync($"api/v1/backups/{id}/run", null).Result.StatusCode);
+
+            // a snapshot item is missing: the restore does not go ahead
+            File.WriteAllText(profile_file, "after");
+            Directory.Delete(ServerSettings.CertificateFolderPath, true);
+            try
+            {
+                var restore = _client.PostAsync($"api/v1/backups/restore/{Runs(id).Single()["id"]}/true", null).Result;
+                Assert.Equal(HttpStatusCode.BadRequest, restore.StatusCode);
+                Assert.Contains("does not exist", restore.Content.ReadAsStringAsync().Result);
+                Assert.Equal("after", File.ReadAllText(profile_file));
+            }
+            finally
+            {
+                Directory.CreateDirectory(ServerSettings.CertificateFolderPath);
+                Thread.Sleep(1100); // each restore's snapshot zip is named to the second
+            }
+
+            // the zip's name is taken
+            for (int i = 0; i < 5; i++)
+                File.WriteAllText(Path.Combine(_server.DataPath, "BackupRefused", DateTime.Now.AddSeconds(i).ToString("yyyy-MM-dd HH-mm-ss") + " BackupRefused.zip"), "");
+            Assert.Equal(HttpStatusCode.BadRequest, _client.PostAsync($"api/v1/backups/{id}/run", null).Result.StatusCode);
+            Assert.False((bool)ServerFixture.Read(_client.GetAsync($"api/v1/backups/{id}").Result)["lastRunSuccessful"]);
         }
 
         private static JobKey[] Jobs(string id) => BackupService._scheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals("Backups")).Result.Where(k => k.Name.Contains(id)).ToArray();

@@ -1,8 +1,14 @@
 using System;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using PriraTor.AuthorityServer.Contracts.Models;
+using SolsaVan.Licensing;
 using SolsaVan.Net;
 using Xunit;
 
@@ -146,6 +152,7 @@ namespace PriraTor.AuthorityServer.Tests
             Assert.Contains(status["licenseFiles"], f => (int)f["fileIndex"] == file);
 
             Assert.Equal(HttpStatusCode.NoContent, _ann.DeleteAsync("api/v1/licensing/on-hold/machines/" + me).Result.StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, _ann.PutAsync("api/v1/licensing/on-hold/machines/" + me, new StringContent("", System.Text.Encoding.UTF8, "application/json")).Result.StatusCode);
             Assert.DoesNotContain(ServerFixture.Read(_server.Client().GetAsync("api/v1/licensing/status").Result)["onHold"], e => (string)e["machineName"] == me);
         }
 
@@ -162,6 +169,54 @@ namespace PriraTor.AuthorityServer.Tests
 
             Assert.False(got_file);
             Assert.StartsWith($"Cannot get license for '{me}': Machine is on hold until ", client.ErrorDescription);
+        }
+
+        [Fact]
+        public void TcpDatesAreWrittenAndReadAlikeInAnyCulture()
+        {
+            var (file, text) = Upload(1);
+            Pool(file, 1);
+            var (culture, default_culture) = (CultureInfo.CurrentCulture, CultureInfo.DefaultThreadCurrentCulture);
+            CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("ar-SA"); // the license server thread's too
+            try
+            {
+                using (var client = new NetLicense())
+                {
+                    client.Initialise("localhost", _server.LicensePort);
+                    Assert.True(client.GrabLicense(text + "1"), client.ReceivedText);
+                    Assert.StartsWith(DateTime.UtcNow.Year + "/", client.CommandParameters[3]);
+                    Assert.True(client.ReleaseLicense());
+                }
+            }
+            finally
+            {
+                (CultureInfo.CurrentCulture, CultureInfo.DefaultThreadCurrentCulture) = (culture, default_culture);
+            }
+        }
+
+        [Fact]
+        public void ChangedFileIsNotMissingAndAPoolMovedToAFullFileIsRefused()
+        {
+            var (file, _) = Upload(3);
+            var (full_file, _) = Upload(3);
+            Pool(full_file, 3);
+            int pool = Pool(file, 2);
+
+            string name = (string)ServerFixture.Read(_ann.GetAsync("api/v1/licensing/license-files").Result).Single(f => (int)f["fileIndex"] == file)["fileName"];
+            File.WriteAllText(Path.Combine(_server.Settings.PoolDataPath, name), "CHANGED-" + Guid.NewGuid().ToString("N"));
+            var files = ServerFixture.Read(_ann.PutAsync("api/v1/licensing/license-files", new StringContent("")).Result);
+            Assert.False((bool)files.Single(f => (int)f["fileIndex"] == file)["isMissing"]);
+
+            Assert.Equal(HttpStatusCode.BadRequest, Put(pool, (string)PoolData(pool)["name"], full_file, 2).StatusCode);
+            Assert.Equal(file, (int)PoolData(pool)["licenseFileIndex"]);
+        }
+
+        [Fact]
+        public void DisconnectingAClientInNoPoolFails()
+        {
+            var manager = _server.Services.GetService<LicensePoolManager>();
+            var disconnect = typeof(LicensePoolManager).GetMethod("DisconnectClient", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.False((bool)disconnect.Invoke(manager, new object[] { new ClientDetails { ComputerName = "NOPOOL", DomainName = "D", UserName = "u" } }));
         }
 
         [Fact]

@@ -62,6 +62,7 @@ namespace PriraTor.AuthorityServer.Tests
             // Admin only
             var counter = ServerFixture.Json(new { counterName = "ROLES", prefix = "", paddingWidth = 1, step = 1 });
             Assert.Equal(HttpStatusCode.Forbidden, _server.Client("bob").PostAsync("api/v1/counters", counter).Result.StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, _server.Client("bob").PutAsync("api/v1/counters/timed", ServerFixture.Json(new { })).Result.StatusCode);
             Assert.Equal(HttpStatusCode.OK, _server.Client("ann").PostAsync("api/v1/counters", counter).Result.StatusCode);
         }
 

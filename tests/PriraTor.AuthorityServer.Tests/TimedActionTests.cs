@@ -112,6 +112,28 @@ namespace PriraTor.AuthorityServer.Tests
             Assert.Equal(0L, _server.Sql("SELECT COUNT(*) FROM ThroughputQuotaAlerts a JOIN ThroughputCounters c ON c.ID = a.CounterID WHERE c.Name = 'TIMEDTWO' AND AlertSent = 0"));
         }
 
+        [Fact]
+        public void MailWithCredentialsIsNotSentWithoutTransportEncryption()
+        {
+            var settings = _server.Services.GetService<ServerSettings>();
+            using (var scope = _server.Services.CreateScope())
+            {
+                scope.ServiceProvider.GetService<IThroughputDB>().IncrementThroughputCounter("TIMEDTLS", Documents(30, 30), true);
+            }
+
+            settings.SmtpUsername = "server";
+            try
+            {
+                Assert.Empty(RunTimedActionsWithSmtp("ops@localhost")); // the listener offers no STARTTLS
+            }
+            finally
+            {
+                settings.SmtpUsername = "";
+            }
+            Assert.Equal(3L, _server.Sql("SELECT COUNT(*) FROM ThroughputQuotaAlerts a JOIN ThroughputCounters c ON c.ID = a.CounterID WHERE c.Name = 'TIMEDTLS' AND AlertSent = 0"));
+            _server.Sql("UPDATE ThroughputQuotaAlerts SET AlertSent = 1 WHERE CounterID IN (SELECT ID FROM ThroughputCounters WHERE Name = 'TIMEDTLS')"); // not for the other tests' listeners
+        }
+
         // Two ticks with the alerts emailed to the given addresses through a loopback SMTP listener; returns the mails it took
         private List<string> RunTimedActionsWithSmtp(string alert_email)
         {

@@ -88,6 +88,7 @@ namespace SolsaVan.Services
                 if (!string.IsNullOrEmpty(_settings.SmtpUsername))
                 {
                     smtpClient.Credentials = new System.Net.NetworkCredential(_settings.SmtpUsername, _settings.SmtpPassword);
+                    smtpClient.EnableSsl = true;
                 }
 
                 try

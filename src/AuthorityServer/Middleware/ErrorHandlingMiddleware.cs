@@ -34,6 +34,10 @@ namespace PriraTor.AuthorityServer.Middleware
                 {
                     context.Response.StatusCode = StatusCodes.Status404NotFound;
                 }
+                else
+                {
+                    context.Response.StatusCode = StatusCodes.Status500InternalServerError;
+                }
             }
         }
     }

@@ -293,6 +293,7 @@ namespace PriraTor.AuthorityServer.Services
             catch (Exception ex)
             {
                 _logger.Error(string.Format("Could not create {0} zip from directory {1}. Error: {2}", backup_file_type, archiveFolderPath, ex.Message));
+                backupErrors += "Could not create " + backup_file_type + " zip: " + ex.Message + " | ";
             }
             return backupErrors;
         }
@@ -315,9 +316,9 @@ namespace PriraTor.AuthorityServer.Services
 
             try
             {
-                CreateBackupFile(restore_error, _backupsDB.GetAllBackupItems().ToList(), tempPathDirInfo, zipDirectory, "restore");
+                restore_error = CreateBackupFile(restore_error, _backupsDB.GetAllBackupItems().ToList(), tempPathDirInfo, zipDirectory, "restore");
                 FileAndFolderHelper.DeleteFolder(tempPathDirInfo);
-                return "";
+                return restore_error;
             }
             catch (Exception ex)
             {
@@ -432,7 +433,7 @@ namespace PriraTor.AuthorityServer.Services
                 Directory.CreateDirectory(restoringFromFolderPath);
                 DirectoryInfo restoredFolderDirInfo = FileAndFolderHelper.CreateDirectoryInfoWithLongPathName(restoringFromFolderPath);
 
-                string file_path = Path.Combine(restoredFolderDirInfo.FullName, fileName);
+                string file_path = FileAndFolderHelper.GetPathInsideFolder(restoredFolderDirInfo.FullName, fileName);
                 File.WriteAllBytes(file_path, file_bytes);
 
                 FileAndFolderHelper.ExtractLongFolderZipFiles(ZipFile.OpenRead(file_path), restoringFromFolderPath);

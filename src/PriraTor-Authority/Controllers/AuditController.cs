@@ -80,6 +80,7 @@ namespace SolsaVan.Controllers
 
         [Route("report/csv")]
         [HttpGet]
+        [Authorize]
         [ResponseCache(Location = ResponseCacheLocation.None, NoStore = true)]
         public IActionResult GetReportCSV(string startDate, string endDate, string take)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using PriraTor.AuthorityServer.Contracts.Models;
 using PriraTor.Primitives.Extensions;
@@ -19,8 +20,8 @@ namespace PriraTor.AuthorityServer.Licensing
                 client_details.ComputerName,
                 client_details.DomainName,
                 client_details.UserName,
-                $"{client_details.ConnectedSince:yyyy\\/MM\\/dd HH:mm:ss}",
-                $"{client_details.LastCheck:yyyy\\/MM\\/dd HH:mm:ss}"
+                FormattableString.Invariant($"{client_details.ConnectedSince:yyyy\\/MM\\/dd HH:mm:ss}"),
+                FormattableString.Invariant($"{client_details.LastCheck:yyyy\\/MM\\/dd HH:mm:ss}")
             };
 
             return String.Join(
@@ -52,11 +53,11 @@ namespace PriraTor.AuthorityServer.Licensing
                 client_details.ConnectedSince = DateTime.ParseExact(
                     values[3],
                     "yyyy/MM/dd HH:mm:ss",
-                    null);
+                    CultureInfo.InvariantCulture);
                 client_details.LastCheck = DateTime.ParseExact(
                     values[4],
                     "yyyy/MM/dd HH:mm:ss",
-                    null);
+                    CultureInfo.InvariantCulture);
             }
 
             return client_details;

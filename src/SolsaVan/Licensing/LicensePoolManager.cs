@@ -104,7 +104,7 @@ namespace SolsaVan.Licensing
             var pool = _licensePool.FindPoolContainingClient(client_to_disconnect, _licensePool.Pools);
             bool result = _licensePool.DisconnectClient(client_to_disconnect);
 
-            _auditDb.AddLicenseRequestLog(client_to_disconnect, "DISCONNECT", "", pool.LicenseFileName, pool, result, false);
+            _auditDb.AddLicenseRequestLog(client_to_disconnect, "DISCONNECT", "", pool?.LicenseFileName, pool, result, false);
 
             return (result);
         }

@@ -58,7 +58,7 @@ namespace SolsaVan.Net
             //by double quotes and separated from the previous one by a comma
 
 
-            string txt = string.Format("[{0}(\"{1}\",\"{2}\",\"{3}\",\"{4:yyyy/MM/dd HH:mm:ss}\",\"{5:yyyy/MM/dd HH:mm:ss}\"",
+            string txt = string.Format(System.Globalization.CultureInfo.InvariantCulture, "[{0}(\"{1}\",\"{2}\",\"{3}\",\"{4:yyyy/MM/dd HH:mm:ss}\",\"{5:yyyy/MM/dd HH:mm:ss}\"",
                                                 command_keyword, //Possible Commands are 'grab,serverinfo,getfile,heartbeat,release,listclients'
                                                 Environment.MachineName,  //sender machine name
                                                 Environment.UserDomainName, //sender domainname name

@@ -138,7 +138,11 @@ namespace SolsaVan.Net
 
         public void CloseAndDestroy()
         {
-            TcpSocket.Shutdown(SocketShutdown.Both);
+            try
+            {
+                TcpSocket.Shutdown(SocketShutdown.Both);
+            }
+            catch (Exception) { }
             TcpSocket.Close();
         }
 

@@ -203,7 +203,7 @@ namespace SolsaVan.ConfigProfiles
             ConfigProfileImportResponse report = CreateImportConfigProfileReport(config_profile_name, byte_array, false);
 
             DirectoryInfo temp_dir = FileAndFolderHelper.CreateDirectoryInfoWithLongPathName(report.RootDir);
-            DirectoryInfo profile_dir = FileAndFolderHelper.CreateDirectoryInfoWithLongPathName(Path.Combine(ProfileRoot, config_profile_name));
+            DirectoryInfo profile_dir = FileAndFolderHelper.CreateDirectoryInfoWithLongPathName(FileAndFolderHelper.GetPathInsideFolder(ProfileRoot, config_profile_name));
 
             if(report.AlreadyExists == false)
             {
@@ -241,7 +241,7 @@ namespace SolsaVan.ConfigProfiles
         public string EditConfigProfile(string config_profile_name, string new_config_profile_name)
         {
             string found_dir = FindProfileDirectory(config_profile_name);
-            string renamed_found_dir = Path.Combine(ProfileRoot, new_config_profile_name);
+            string renamed_found_dir = FileAndFolderHelper.GetPathInsideFolder(ProfileRoot, new_config_profile_name);
 
             if(!Directory.Exists(found_dir))
             {
@@ -285,7 +285,7 @@ namespace SolsaVan.ConfigProfiles
         private string FindProfileDirectory(string config_profile_name)
         {
             return Directory.EnumerateDirectories(ProfileRoot).FirstOrDefault(dir => string.Equals(Path.GetFileName(dir), config_profile_name, StringComparison.InvariantCultureIgnoreCase))
-                ?? Path.Combine(ProfileRoot, config_profile_name);
+                ?? FileAndFolderHelper.GetPathInsideFolder(ProfileRoot, config_profile_name);
         }
 
         /// <summary>

@@ -34,9 +34,13 @@ namespace SolsaVan.Controllers
         [HttpGet("{username}", Name = "GetUserSettings")]
         [Authorize]
         [ResponseCache(Location = ResponseCacheLocation.None, NoStore = true)]
-        public List<UserSetting> GetUserSettings(string username)
+        public ActionResult<List<UserSetting>> GetUserSettings(string username)
         {
             _logger.Debug("UserController: GetUsers");
+            if (username != User.Identity.Name)
+            {
+                return Forbid();
+            }
 
             var users = _db.GetUserSettings(username);
 
@@ -48,9 +52,13 @@ namespace SolsaVan.Controllers
         /// </summary>
         [HttpPost("", Name = "SetUserSetting")]
         [Authorize]
-        public UserSetting SetUserSetting([FromBody]UserSettingSetRequest userSettingModel)
+        public ActionResult<UserSetting> SetUserSetting([FromBody]UserSettingSetRequest userSettingModel)
         {
             _logger.Debug("UserSettingController: SetUserSetting '{0}'", userSettingModel.Name);
+            if (userSettingModel.Username != User.Identity.Name)
+            {
+                return Forbid();
+            }
 
             return _db.SetUserSetting(userSettingModel.Username, userSettingModel.Name, userSettingModel.Value);
         }
@@ -60,9 +68,13 @@ namespace SolsaVan.Controllers
         /// </summary>
         [HttpPost("Settings", Name = "SetUserSettings")]
         [Authorize]
-        public bool SetUserSettings([FromBody]UserSettingsSetRequest userSettingsModel)
+        public ActionResult<bool> SetUserSettings([FromBody]UserSettingsSetRequest userSettingsModel)
         {
             _logger.Debug("UserSettingController: SetUserSetting '{0}'", userSettingsModel.Username);
+            if (userSettingsModel.Username != User.Identity.Name)
+            {
+                return Forbid();
+            }
 
             return _db.SetUserSettings(userSettingsModel.Username, userSettingsModel.Names, userSettingsModel.Value); ;
         }
@@ -77,7 +89,7 @@ namespace SolsaVan.Controllers
         {
             _logger.Debug("UserController: Deleting user setting '{0}'", userSettingId);
 
-            if (_db.DeleteUserSetting(userSettingId))
+            if (_db.GetUserSettings(User.Identity.Name).Any(setting => setting.ID.ToString() == userSettingId) && _db.DeleteUserSetting(userSettingId))
             {
                 return StatusCode(204);
             }

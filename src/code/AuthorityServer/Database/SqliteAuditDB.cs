@@ -312,12 +312,12 @@ namespace PriraTor.AuthorityServer.Database
                     using (var command = conn.CreateCommand())
                     {
                         command.CommandText = @"SELECT LRL1.LicenseFileName, 
-                                        (SELECT COUNT(*) FROM LicenseRequestLog WHERE LRL1.LicenseFileName = LicenseRequestLog.LicenseFileName AND Action != 'DISCONNECT' AND AlreadyConnected = 0) as TotalConnectionAttempts, 
-                                        (SELECT COUNT(*) FROM LicenseRequestLog WHERE LRL1.LicenseFileName = LicenseRequestLog.LicenseFileName AND AlreadyConnected = 1) as AlreadyConnectedRecords, 
-                                        (SELECT COUNT(*) FROM LicenseRequestLog WHERE LRL1.LicenseFileName = LicenseRequestLog.LicenseFileName AND Success = 0) as Failures, 
-                                        (SELECT COUNT(DISTINCT LicenseRequestLog.MachineName) FROM LicenseRequestLog WHERE LRL1.LicenseFileName = LicenseRequestLog.LicenseFileName) as TotalMachines,
-                                        (SELECT COUNT(DISTINCT LicenseRequestLog.UserName) FROM LicenseRequestLog WHERE LRL1.LicenseFileName = LicenseRequestLog.LicenseFileName) as TotalUsers,
-                                        (SELECT LicenseRequestLog.Message FROM LicenseRequestLog WHERE LRL1.LicenseFileName = LicenseRequestLog.LicenseFileName AND Success = 0 GROUP BY LicenseRequestLog.Message ORDER BY COUNT(*) DESC) as TopMessage
+                                        (SELECT COUNT(*) FROM LicenseRequestLog WHERE LRL1.LicenseFileName = LicenseRequestLog.LicenseFileName AND LicenseRequestLog.Created BETWEEN @startDate AND @endDate AND Action != 'DISCONNECT' AND AlreadyConnected = 0) as TotalConnectionAttempts, 
+                                        (SELECT COUNT(*) FROM LicenseRequestLog WHERE LRL1.LicenseFileName = LicenseRequestLog.LicenseFileName AND LicenseRequestLog.Created BETWEEN @startDate AND @endDate AND AlreadyConnected = 1) as AlreadyConnectedRecords, 
+                                        (SELECT COUNT(*) FROM LicenseRequestLog WHERE LRL1.LicenseFileName = LicenseRequestLog.LicenseFileName AND LicenseRequestLog.Created BETWEEN @startDate AND @endDate AND Success = 0) as Failures, 
+                                        (SELECT COUNT(DISTINCT LicenseRequestLog.MachineName) FROM LicenseRequestLog WHERE LRL1.LicenseFileName = LicenseRequestLog.LicenseFileName AND LicenseRequestLog.Created BETWEEN @startDate AND @endDate) as TotalMachines,
+                                        (SELECT COUNT(DISTINCT LicenseRequestLog.UserName) FROM LicenseRequestLog WHERE LRL1.LicenseFileName = LicenseRequestLog.LicenseFileName AND LicenseRequestLog.Created BETWEEN @startDate AND @endDate) as TotalUsers,
+                                        (SELECT LicenseRequestLog.Message FROM LicenseRequestLog WHERE LRL1.LicenseFileName = LicenseRequestLog.LicenseFileName AND LicenseRequestLog.Created BETWEEN @startDate AND @endDate AND Success = 0 GROUP BY LicenseRequestLog.Message ORDER BY COUNT(*) DESC) as TopMessage
                                         FROM LicenseRequestLog LRL1
                                         WHERE LRL1.Created BETWEEN @startDate AND @endDate 
                                         GROUP BY LRL1.LicenseFileName;";

@@ -213,7 +213,7 @@ namespace SolsaVan.Controllers
 
         [Route("timed", Name = "EditTimedResetIDCounter")]
         [HttpPut]
-        [Authorize]
+        [Authorize(Roles = "Admin")]
         public IActionResult EditIDCounter([FromBody] IDCounterModel counterModel)
         {
             _logger.Debug("CountersController: EditTimedResetIDCounter");
