@@ -270,13 +270,12 @@ namespace PriraTor.AuthorityServer.Database
                 var dataList = GetLicenseLogReport(licenseReportRequest).Take(licenseReportRequest.Take);
                 foreach (var line in dataList)
                 {
-                    var seatNumber = (line.SeatNumber == 0 ? 0 : line.SeatNumber);
                     var connected = line.Connected == default ? "" : line.Connected.LocalDateTime.AddHours(line.Connected.Offset.TotalHours).ToString();
                     var disconnected = line.Disconnected == default ? "" : line.Disconnected.LocalDateTime.AddHours(line.Disconnected.Offset.TotalHours).ToString();
                     var connectedTimeSpan = line.ConnectedTimeSpan == default ? "" : line.ConnectedTimeSpan.ToString();
                     var attempts = (line.ConnectionAttempts == 0 ? "" : line.ConnectionAttempts.ToString());
                     var onHoldReleased = line.OnHoldReleased==default ? "" : line.OnHoldReleased.LocalDateTime.AddHours(line.OnHoldReleased.Offset.TotalHours).ToString();
-                    csvData.AppendLine(string.Join(",", line.Type, line.LicensePoolName, line.LicenseFileName, line.LicenseCount, seatNumber, 
+                    csvData.AppendLine(string.Join(",", line.Type, line.LicensePoolName, line.LicenseFileName, line.LicenseCount, line.SeatNumber, 
                         line.MachineName, line.DomainName, line.UserName, connected, disconnected, connectedTimeSpan, 
                         attempts, onHoldReleased));
                 }
@@ -411,8 +410,7 @@ namespace PriraTor.AuthorityServer.Database
                                     if (disconnectedRequestLog != null)
                                     {
                                         userConnection.Disconnected = disconnectedRequestLog.Created;
-                                        TimeSpan timeSpan = userConnection.Disconnected.Subtract(userConnection.Connected);
-                                        userConnection.ConnectedTimeSpan = timeSpan; 
+                                        userConnection.ConnectedTimeSpan = userConnection.Disconnected.Subtract(userConnection.Connected);
 
                                         license.UserConnections.Add(userConnection);
                                     }
@@ -451,7 +449,7 @@ namespace PriraTor.AuthorityServer.Database
                 AlreadyConnected = SqliteUtils.SqlValueToBoolean(reader["AlreadyConnected"]),
                 ErrorModel = SqliteUtils.SqlValueToString(reader["ErrorModel"]),
                 ErrorModelType = SqliteUtils.SqlValueToString(reader["ErrorModelType"]),
-                Created = (DateTimeOffset)SqliteUtils.SqlValueToDateTime(reader["Created"]),
+                Created = SqliteUtils.SqlValueToDateTime(reader["Created"]),
             };
         }
 
@@ -534,7 +532,7 @@ namespace PriraTor.AuthorityServer.Database
             var settings = new ServerSettings();
 
             var archiveMonths = settings.AuditDatabaseArchiveMonths;
-            var dateCutOff = DateTime.Today.AddMonths(0 - archiveMonths);
+            var dateCutOff = DateTime.Today.AddMonths(-archiveMonths);
 
             using (var conn = GetConnection())
             {

@@ -39,26 +39,23 @@ namespace PriraTor.AuthorityServer.Licensing
                     trim_entries: true,
                     split_count: -1,
                     comparison_type: StringComparison.CurrentCulture,
-                    encapsulation_char: '"')
-                .ToArray();
+                    encapsulation_char: '"');
 
             if (values == null || values.Length < CLIENT_DETAILS_FIELD_COUNT)
                 return null;
 
             var client_details = new ClientDetails();
-            {
-                client_details.ComputerName = values[0];
-                client_details.DomainName = values[1];
-                client_details.UserName = values[2];
-                client_details.ConnectedSince = DateTime.ParseExact(
-                    values[3],
-                    "yyyy/MM/dd HH:mm:ss",
-                    CultureInfo.InvariantCulture);
-                client_details.LastCheck = DateTime.ParseExact(
-                    values[4],
-                    "yyyy/MM/dd HH:mm:ss",
-                    CultureInfo.InvariantCulture);
-            }
+            client_details.ComputerName = values[0];
+            client_details.DomainName = values[1];
+            client_details.UserName = values[2];
+            client_details.ConnectedSince = DateTime.ParseExact(
+                values[3],
+                "yyyy/MM/dd HH:mm:ss",
+                CultureInfo.InvariantCulture);
+            client_details.LastCheck = DateTime.ParseExact(
+                values[4],
+                "yyyy/MM/dd HH:mm:ss",
+                CultureInfo.InvariantCulture);
 
             return client_details;
         }

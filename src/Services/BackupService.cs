@@ -25,7 +25,6 @@ namespace PriraTor.AuthorityServer.Services
     public class BackupService
     {
         private static NLog.ILogger _logger = LogManager.GetCurrentClassLogger();
-        private static readonly int zipExtensionLength = ".zip".Length;
         private static ServerSettings _settings;
 
         private static IBackupsDB _backupsDB;
@@ -92,16 +91,16 @@ namespace PriraTor.AuthorityServer.Services
         /// <returns></returns>
         public static async Task<BackupRun> Run(string backupIdAndRunTime)
         {
-            string returnId = backupIdAndRunTime.Split('|')[0];
+            string backupId = backupIdAndRunTime.Split('|')[0];
 
             BackupRun backupRun = new BackupRun()
             {
                 Errors = "",
                 Output = "",
-                BackupId = returnId
+                BackupId = backupId
             };
 
-            Backup backup = _backupsDB.GetBackup(returnId);
+            Backup backup = _backupsDB.GetBackup(backupId);
             _logger.Info("Runninng backup: '{0}', ID: {1} at {2}", backup.Name, backup.ID, DateTimeOffset.UtcNow);
 
             string archiveFolderName = CreateArchiveFolderName(backup.Name);
@@ -136,7 +135,7 @@ namespace PriraTor.AuthorityServer.Services
 
                     if (backup.ConfigurationJSON.Contains("AllItems"))
                     {
-                        items = _backupsDB.GetAllBackupItems().ToList();
+                        items = _backupsDB.GetAllBackupItems();
                     }
                     else
                     {
@@ -190,7 +189,7 @@ namespace PriraTor.AuthorityServer.Services
 
                 if (BackupHasSchedule(backup))
                 {
-                    backup.NextRun = (DateTimeOffset)_backupsDB.GetNextRunTime(backup);
+                    backup.NextRun = _backupsDB.GetNextRunTime(backup);
                     CreateBackupScheduleJob(backup);
                 }
                 if (!string.IsNullOrEmpty(backup.NotificationEmailAddress))
@@ -273,9 +272,9 @@ namespace PriraTor.AuthorityServer.Services
 
                 if (item.Type == "Folder")
                 {
-                    if (System.IO.Directory.Exists(item.Path))
+                    if (Directory.Exists(item.Path))
                     {
-                        DirectoryInfo subDirectory = System.IO.Directory.CreateDirectory(Path.Combine(archiveFolderPath.FullName, item.Name));
+                        DirectoryInfo subDirectory = Directory.CreateDirectory(Path.Combine(archiveFolderPath.FullName, item.Name));
                         backupErrors += FileAndFolderHelper.CopyAll(FileAndFolderHelper.CreateDirectoryInfoWithLongPathName(item.Path), subDirectory);
                     }
                     else
@@ -288,7 +287,7 @@ namespace PriraTor.AuthorityServer.Services
 
             try
             {
-                ZipFile.CreateFromDirectory(archiveFolderPath.FullName, zipDirectory.FullName, System.IO.Compression.CompressionLevel.Optimal, false);
+                ZipFile.CreateFromDirectory(archiveFolderPath.FullName, zipDirectory.FullName, CompressionLevel.Optimal, false);
             }
             catch (Exception ex)
             {
@@ -302,7 +301,7 @@ namespace PriraTor.AuthorityServer.Services
         /// This snapshot of the current system before a restore is done in case the wrong backup is restored.
         /// </summary>
         /// <returns>A string, empty string if it worked an error message if it did not</returns>
-        private static string CreateSnapShotBeforeBackup(string backupRunId)
+        private static string CreateSnapShotBeforeRestore(string backupRunId)
         {
             string restore_error = "";
             _logger.Debug("Creating snapshot for backup restore: " + backupRunId);
@@ -316,7 +315,7 @@ namespace PriraTor.AuthorityServer.Services
 
             try
             {
-                restore_error = CreateBackupFile(restore_error, _backupsDB.GetAllBackupItems().ToList(), tempPathDirInfo, zipDirectory, "restore");
+                restore_error = CreateBackupFile(restore_error, _backupsDB.GetAllBackupItems(), tempPathDirInfo, zipDirectory, "restore");
                 FileAndFolderHelper.DeleteFolder(tempPathDirInfo);
                 return restore_error;
             }
@@ -339,14 +338,14 @@ namespace PriraTor.AuthorityServer.Services
             string restore_error = "";
             _logger.Debug("Restoring backup: " + backupRunId);
 
-            if (!Directory.Exists((ServerSettings.BackupRestorationFolderPath)))
+            if (!Directory.Exists(ServerSettings.BackupRestorationFolderPath))
             {
-                Directory.CreateDirectory((ServerSettings.BackupRestorationFolderPath));
+                Directory.CreateDirectory(ServerSettings.BackupRestorationFolderPath);
             }
 
             if (createSnapshot)
             {
-                string snapShotStatus = CreateSnapShotBeforeBackup(backupRunId);
+                string snapShotStatus = CreateSnapShotBeforeRestore(backupRunId);
                 if (!string.IsNullOrEmpty(snapShotStatus))
                 {
                     return snapShotStatus;
@@ -422,7 +421,7 @@ namespace PriraTor.AuthorityServer.Services
             string restore_error = "";
             try
             {
-                string snapShotStatus = CreateSnapShotBeforeBackup(fileName);
+                string snapShotStatus = CreateSnapShotBeforeRestore(fileName);
                 if (!string.IsNullOrEmpty(snapShotStatus))
                 {
                     return snapShotStatus;
@@ -558,7 +557,7 @@ namespace PriraTor.AuthorityServer.Services
         public static async void RemoveBackupScheduleJob(Backup backup)
         {
             _logger.Debug("Removing backup schedule:" + backup.Name);
-            string backupID = backup.ID + "|" + backup.NextRun.ToString(); ;
+            string backupID = backup.ID + "|" + backup.NextRun.ToString();
             IJobDetail job = JobBuilder.Create<BackupJob>()
                 .WithIdentity("backupID" + backupID, "Backups")
                 .UsingJobData("BackupID", backupID)

@@ -18,9 +18,9 @@ namespace SolsaVan.Controllers
 
         private IAuditDB _auditDB;
 
-        public AuditController(ServerSettings settings, IAuditDB _adb)
+        public AuditController(ServerSettings settings, IAuditDB auditDB)
         {
-            _auditDB = _adb;
+            _auditDB = auditDB;
         }
 
         [Route("license-request-logs")]

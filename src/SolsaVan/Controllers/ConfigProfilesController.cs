@@ -71,12 +71,11 @@ namespace SolsaVan.Controllers
 
             try
             {
-                var response = new ConfigProfileImportResponse();
                 var memoryStream = new MemoryStream();
                 Request.Body.CopyTo(memoryStream);
                 byte[] byteBuffer = memoryStream.ToArray();
 
-                response = _configManager.CreateImportConfigProfileReport(config_profile_name, byteBuffer, true);
+                var response = _configManager.CreateImportConfigProfileReport(config_profile_name, byteBuffer, true);
                 return Ok(response);
             }
             catch(Exception e)

@@ -202,7 +202,7 @@ namespace SolsaVan.Controllers
             try
             {
                 TimedResetIDCounter ctr = _timedResetCountersDB.GetTimedResetIDCounter(idCounterID);
-                return Ok(_timedResetIDCounterManager.ResetTimedIDCOunter(ctr));
+                return Ok(_timedResetIDCounterManager.ResetTimedIDCounter(ctr));
             }
             catch (ArgumentException e)
             {
@@ -214,7 +214,7 @@ namespace SolsaVan.Controllers
         [Route("timed", Name = "EditTimedResetIDCounter")]
         [HttpPut]
         [Authorize(Roles = "Admin")]
-        public IActionResult EditIDCounter([FromBody] IDCounterModel counterModel)
+        public IActionResult EditTimedResetIDCounter([FromBody] IDCounterModel counterModel)
         {
             _logger.Debug("CountersController: EditTimedResetIDCounter");
 
@@ -233,7 +233,7 @@ namespace SolsaVan.Controllers
         [Route("timed/{idCounterID}", Name = "DeleteTimedResetIDCounter")]
         [HttpDelete]
         [Authorize]
-        public IActionResult DeleteIDCounter(int idCounterID)
+        public IActionResult DeleteTimedResetIDCounter(int idCounterID)
         {
             _logger.Debug("CountersController: DeleteTimedResetIDCounter");
 

@@ -20,11 +20,11 @@ namespace SolsaVan.Controllers
         private LicensePoolManager _licenseManager;
         private IAuditDB _auditDB;
 
-        public LicenseController(ServerSettings settings, LicensePoolManager manager, IAuditDB _adb)
+        public LicenseController(ServerSettings settings, LicensePoolManager manager, IAuditDB auditDB)
         {
             _settings = settings;
             _licenseManager = manager;
-            _auditDB = _adb;
+            _auditDB = auditDB;
         }
 
         [Route("server-check"), HttpGet, ResponseCache(Location = ResponseCacheLocation.None, NoStore = true)]

@@ -33,7 +33,7 @@ namespace SolsaVan.Controllers
             _logger.Debug("Licensing Grab license");
 
             var client = CreateClientDetails(grab_request);
-            var renew = (_licenseManager.FindAndRenewClientLicense(client.ID) == null) ? false : true;
+            var renew = _licenseManager.FindAndRenewClientLicense(client.ID) != null;
             var client_network_keys = new[] { grab_request.NetworkKey };
 
             var granted = false;
@@ -88,7 +88,7 @@ namespace SolsaVan.Controllers
             _logger.Debug("Licensing GetFile");
             var client = CreateClientDetails(get_file_request);
 
-            var renew = (_licenseManager.FindAndRenewClientLicense(client.ID) == null) ? false : true;
+            var renew = _licenseManager.FindAndRenewClientLicense(client.ID) != null;
 
             var (key, error) = _licenseManager.GetFile(client, renew);
 

@@ -42,9 +42,9 @@ namespace SolsaVan.Controllers
                 return Forbid();
             }
 
-            var users = _db.GetUserSettings(username);
+            var userSettings = _db.GetUserSettings(username);
 
-            return users.ToList();
+            return userSettings.ToList();
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace SolsaVan.Controllers
                 return Forbid();
             }
 
-            return _db.SetUserSettings(userSettingsModel.Username, userSettingsModel.Names, userSettingsModel.Value); ;
+            return _db.SetUserSettings(userSettingsModel.Username, userSettingsModel.Names, userSettingsModel.Value);
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace SolsaVan.Controllers
         /// <param name="userSettingId"></param>
         [HttpDelete("{userSettingId}", Name = "DeleteUserSetting")]
         [Authorize]
-        public IActionResult DeleteUser(string userSettingId)
+        public IActionResult DeleteUserSetting(string userSettingId)
         {
             _logger.Debug("UserController: Deleting user setting '{0}'", userSettingId);
 

@@ -9,6 +9,6 @@ namespace SolsaVan.Database
         TimedResetIDCounter GetTimedResetIDCounter(int id_counter_id);
         TimedResetIDCounter AddTimedResetIDCounter(TimedResetIDCounter timed_reset_id_counter);
         TimedResetIDCounter EditTimedResetIDCounter(TimedResetIDCounter timed_reset_id_counter);
-        bool DeleteTimedResetIDCounter(int timed_reset_id_counter);
+        bool DeleteTimedResetIDCounter(int id_counter_id);
     }
 }

@@ -9,7 +9,7 @@ using SolsaVan.Services;
 namespace SolsaVan.IDCounters
 {
     /// <summary>
-    ///     A background action for the <see cref="TimedActionService" /> to perform updates on any expired timed reset ID
+    ///     A background action for the <see cref="TimerManager" /> to perform updates on any expired timed reset ID
     ///     counters
     /// </summary>
     class IDCountersTimerAction : ITimerAction

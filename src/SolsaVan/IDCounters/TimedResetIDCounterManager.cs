@@ -28,12 +28,12 @@ namespace SolsaVan.IDCounters
             {
                 if (timed_counter.ResetDate <= DateTime.UtcNow)
                 {
-                    ResetTimedIDCOunter(timed_counter);
+                    ResetTimedIDCounter(timed_counter);
                 }
             }
         }
 
-        public TimedResetIDCounter ResetTimedIDCOunter(TimedResetIDCounter timed_counter)
+        public TimedResetIDCounter ResetTimedIDCounter(TimedResetIDCounter timed_counter)
         {
             var counter = _db.GetIDCounter(timed_counter.IDCounterID.ToString());
             if (counter.ID == 0)

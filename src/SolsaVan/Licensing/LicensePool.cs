@@ -28,8 +28,7 @@ namespace SolsaVan.Licensing
 
         public int IndexOfMachine(string machine_name)
         {
-            var index = Machines.ToList().FindIndex(item => item.Equals(machine_name, StringComparison.InvariantCultureIgnoreCase));
-            return index;
+            return Machines.ToList().FindIndex(item => item.Equals(machine_name, StringComparison.InvariantCultureIgnoreCase));
         }
 
         public void SetLicenseFile(LicenseFile license, int license_count = -1)

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using PriraTor.AuthorityServer.Contracts.Models;
 using SolsaVan.Exceptions;
-using Newtonsoft.Json;
 using NLog;
 
 namespace SolsaVan.Licensing
@@ -278,9 +277,9 @@ namespace SolsaVan.Licensing
 
             MaxFileIndex = LicenseFiles.Count;
 
-            IList<LicensePool> clients = Pools;
+            IList<LicensePool> previous_pools = Pools;
             Pools = LicenseDB.GetAllLicensePools();
-            foreach (LicensePool pool in clients)
+            foreach (LicensePool pool in previous_pools)
             {
                 LicensePool current_pool = Pools.Single(p => p.PoolIndex == pool.PoolIndex);
                 if (current_pool != null)
@@ -296,9 +295,6 @@ namespace SolsaVan.Licensing
             OnHold = LicenseDB.GetAllOnHoldMachines();
             OnHold.Add(new OnHoldEntry { MachineName = "a" });
 
-            var json_string = JsonConvert.SerializeObject(OnHold[0]);
-            var json_oh = JsonConvert.DeserializeObject<OnHoldEntry>(json_string);
-
             // PART ONE: IS THERE A NEW FILE?
             try
             {
@@ -312,7 +308,7 @@ namespace SolsaVan.Licensing
 
                         LicenseFiles = LicenseDB.GetAllLicenseFiles();
                     }
-                    else // this file is already known to us, but may have been FileIsMissing
+                    else // this file is already known to us, but may have been missing
                     {
                         LicenseFile db_license_file = LicenseFiles.SingleOrDefault(file => file.FileName == filename);
 
@@ -336,19 +332,19 @@ namespace SolsaVan.Licensing
                     }
 
                     // Check that the file hasn't changed on disk
-                    bool total = false;
+                    bool text_found_on_disk = false;
                     foreach (string file in files_on_disk)
                     {
                         string text = LicenseFile.ReadLicenseText(Path.Combine(PoolDataFolder, file));
                         if (license_file.Text == text)
                         {
-                            total = true;
+                            text_found_on_disk = true;
                             break;
                         }
 
                     }
 
-                    if(!total)
+                    if(!text_found_on_disk)
                     {
                         if (files_on_disk.Contains (license_file.FileName, StringComparer.OrdinalIgnoreCase))
                             MarkFileAsChanged(license_file);
@@ -358,10 +354,10 @@ namespace SolsaVan.Licensing
 
                     if (license_file.Text != null)  // only bother check if we read the file.
                     {
-                        // check whether we already know of a file with the same total text
+                        // check whether we already know of a file with the same text
                         IEnumerable<LicenseFile> duplicates = LicenseFiles.Where(file => file.Text.Equals(license_file.Text, StringComparison.Ordinal));
 
-                        if (duplicates.Count() > 1) // they line items are equal...
+                        if (duplicates.Count() > 1) // their texts are equal...
                         {
                             // ...but the file names are different
                             foreach (LicenseFile duplicate_file in duplicates)
@@ -496,10 +492,9 @@ namespace SolsaVan.Licensing
             if (original_license_file != null && new_license_file != null)
             {
                 // Move all pools to new file
-                IEnumerable<LicensePool> items_to_update = Pools.Where(p => p.License != null)
+                IEnumerable<LicensePool> pools_to_update = Pools.Where(p => p.License != null)
                     .Where(p => p.License.FileIndex == original_license_file.FileIndex);
 
-                IEnumerable<LicensePool> pools_to_update = items_to_update;
                 foreach (LicensePool p in pools_to_update)
                 {
                     UpdateLicensePool (p.PoolIndex, p.Name, new_license_file.FileIndex, p.LicenseCount, p.Notes);
@@ -607,7 +602,7 @@ namespace SolsaVan.Licensing
             {
                 string error_message = string.Format ("Cannot delete pool {0}: No such pool", pool_index);
                 _logger.Warn (error_message);
-                throw new SolsaVan.Exceptions.NotFoundException(error_message);
+                throw new NotFoundException(error_message);
             }
         }
 
@@ -621,7 +616,7 @@ namespace SolsaVan.Licensing
             {
                 string error_message = string.Format ("Cannot update pool {0}: No such pool", pool_index);
                 _logger.Warn (error_message);
-                throw new SolsaVan.Exceptions.NotFoundException(error_message);
+                throw new NotFoundException(error_message);
             }
 
             // Changing name?
@@ -631,7 +626,7 @@ namespace SolsaVan.Licensing
                 {
                     string error_message = "Cannot rename pool '" + pool.Name + "' to '" + new_name + "': Name already taken";
                     _logger.Warn (error_message);
-                    throw new SolsaVan.Exceptions.ConflictException (error_message);
+                    throw new ConflictException (error_message);
                 }
                 else
                 {

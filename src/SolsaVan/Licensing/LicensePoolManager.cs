@@ -17,7 +17,7 @@ namespace SolsaVan.Licensing
         private const double _ZOMBIE_MINUTES = 20.0;
 
         private string _licensePoolDataFilePath;
-        private LicensePoolData _licensePool;
+        private LicensePoolData _licensePoolData;
         private ILicensingDB _licenseDb;
         private IAuditDB _auditDb;
 
@@ -37,7 +37,7 @@ namespace SolsaVan.Licensing
                 }
 
                 // Load the license pool from the database
-                _licensePool = LoadOrCreateLicensePool();
+                _licensePoolData = LoadOrCreateLicensePool();
             }
         }
 
@@ -51,62 +51,60 @@ namespace SolsaVan.Licensing
 
         public LicensePoolData ServerStatus()
         {
-            _licensePool.ClearOnHoldExpired();
+            _licensePoolData.ClearOnHoldExpired();
 
-            return _licensePool;
+            return _licensePoolData;
         }
 
         internal ClientDetails FindClientFromID(string client_id)
         {
-            ClientDetails client = _licensePool.FindClientFromID(client_id);
+            ClientDetails client = _licensePoolData.FindClientFromID(client_id);
 
-            return (client);
+            return client;
         }
 
         internal ClientDetails FindAndRenewClientLicense(string client_id)
         {
-            ClientDetails client = _licensePool.FindClientFromID(client_id);
+            ClientDetails client = _licensePoolData.FindClientFromID(client_id);
             if (client != null)
                 client.LastCheck = DateTime.UtcNow;
 
-            return (client);
+            return client;
         }
 
         internal IList<LicenseFile> GetLicenseFiles()
         {
-            _licensePool.RefreshLicenseFiles();
+            _licensePoolData.RefreshLicenseFiles();
 
-            return _licensePool.LicenseFiles;
+            return _licensePoolData.LicenseFiles;
         }
 
         internal void AddLicenseFile(string file_name, int seat_count, byte[] file_bytes)
         {
-            _licensePool.AddFileToPoolDataFolder(file_name, file_bytes);
-            _licensePool.AddLicenseFile(file_name, seat_count, true);
+            _licensePoolData.AddFileToPoolDataFolder(file_name, file_bytes);
+            _licensePoolData.AddLicenseFile(file_name, seat_count, true);
 
-            string log = "License file added " + file_name;
-            _logger.Info(log);
+            _logger.Info("License file added " + file_name);
         }
 
         internal void AddLicenseFiles(IEnumerable<string> filenames)
         {
             foreach (var filename in filenames)
             {
-                _licensePool.AddLicenseFile(filename, 1, true);
+                _licensePoolData.AddLicenseFile(filename, 1, true);
 
-                string log = "License file added " + filename;
-                _logger.Info(log);
+                _logger.Info("License file added " + filename);
             }
         }
 
         internal bool DisconnectClient(ClientDetails client_to_disconnect)
         {
-            var pool = _licensePool.FindPoolContainingClient(client_to_disconnect, _licensePool.Pools);
-            bool result = _licensePool.DisconnectClient(client_to_disconnect);
+            var pool = _licensePoolData.FindPoolContainingClient(client_to_disconnect, _licensePoolData.Pools);
+            bool result = _licensePoolData.DisconnectClient(client_to_disconnect);
 
             _auditDb.AddLicenseRequestLog(client_to_disconnect, "DISCONNECT", "", pool?.LicenseFileName, pool, result, false);
 
-            return (result);
+            return result;
         }
 
         internal (LicenseKey, string) GetFile(ClientDetails client_details, bool already_connected)
@@ -114,8 +112,8 @@ namespace SolsaVan.Licensing
             string result_text = null;
             LicenseKey result = null;
 
-            var machine = _licensePool.FindMachineOnHold(client_details.ComputerName);
-            var pool = _licensePool.FindPoolForClient(client_details, _licensePool.Pools);
+            var machine = _licensePoolData.FindMachineOnHold(client_details.ComputerName);
+            var pool = _licensePoolData.FindPoolForClient(client_details, _licensePoolData.Pools);
 
             if (machine != null)
             {
@@ -149,17 +147,17 @@ namespace SolsaVan.Licensing
 
         internal string GetClientList()
         {
-            return string.Join(",", _licensePool.Pools.SelectMany(pool => pool.Clients).Select(TcpMessage.WriteClientDetails));
+            return string.Join(",", _licensePoolData.Pools.SelectMany(pool => pool.Clients).Select(TcpMessage.WriteClientDetails));
         }
 
         internal string GrabLicense(bool already_connected, string[] optional_parameters, ClientDetails client_details, ref bool command_succeeded)
         {
             string result = "";
-            string error_text = "";
+            string message = "";
             command_succeeded = false;
             if (optional_parameters.Length > 0)
             {
-                var pool = _licensePool.FindPoolContainingLicense(optional_parameters[0], client_details);
+                var pool = _licensePoolData.FindPoolContainingLicense(optional_parameters[0], client_details);
                 if (pool != null)
                 {
                     bool valid = int.TryParse(optional_parameters[0].Substring(pool.License.Text.Length), out int expected_num);
@@ -169,7 +167,7 @@ namespace SolsaVan.Licensing
                         if (string.IsNullOrEmpty(pool.License.ConfirmedCount))
                             pool.License.ConfirmLicenseCount(expected_num);
 
-                        _licensePool.ValidateLicenseUsage(pool, expected_num);
+                        _licensePoolData.ValidateLicenseUsage(pool, expected_num);
 
                         // if already connected then it shouldn't double count that client
                         if ((already_connected && pool.Clients.Count <= pool.LicenseCount) ||
@@ -179,18 +177,18 @@ namespace SolsaVan.Licensing
                             if (!already_connected)
                             {
                                 client_details.ConnectedSince = client_details.LastCheck;
-                                var connected = _licensePool.AddClientToPool(client_details, pool);
+                                var connected = _licensePoolData.AddClientToPool(client_details, pool);
                                 if (connected)
                                 {
-                                    error_text = $"Client '{client_details.ID}' connected to pool '{pool.Name}'. Seat {pool.Clients.Count} of {pool.LicenseCount}";
-                                    _logger.Info(error_text);
+                                    message = $"Client '{client_details.ID}' connected to pool '{pool.Name}'. Seat {pool.Clients.Count} of {pool.LicenseCount}";
+                                    _logger.Info(message);
                                     command_succeeded = true;
                                     result = TcpMessage.WriteClientDetails(client_details);
                                 }
                                 else
                                 {
-                                    error_text = $"Client '{client_details.ID}' failed to connect to pool '{pool.Name}'.";
-                                    _logger.Warn(error_text);
+                                    message = $"Client '{client_details.ID}' failed to connect to pool '{pool.Name}'.";
+                                    _logger.Warn(message);
                                     command_succeeded = false;
                                     result = "Failed to connect to pool";
                                 }
@@ -198,18 +196,18 @@ namespace SolsaVan.Licensing
                             else
                             {
                                 command_succeeded = true;
-                                error_text = $"Client '{client_details.ID}' is already connected to pool '{pool.Name}'.";
+                                message = $"Client '{client_details.ID}' is already connected to pool '{pool.Name}'.";
                             }
                         }
                         else
                         {
-                            error_text = $"Client '{client_details.ID}' failed to connect to pool '{pool.Name}': all {pool.LicenseCount} seats are currently in use";
-                            _logger.Warn(error_text);
+                            message = $"Client '{client_details.ID}' failed to connect to pool '{pool.Name}': all {pool.LicenseCount} seats are currently in use";
+                            _logger.Warn(message);
                             if (pool.Clients.Count > pool.LicenseCount)
                             {
-                                error_text = $"Pool '{pool.Name}' has {pool.Clients.Count} clients and only {pool.LicenseCount} seats. Clearing all clients.";
-                                _logger.Error(error_text);
-                                _licensePool.ClearClients();
+                                message = $"Pool '{pool.Name}' has {pool.Clients.Count} clients and only {pool.LicenseCount} seats. Clearing all clients.";
+                                _logger.Error(message);
+                                _licensePoolData.ClearClients();
                             }
                             command_succeeded = false;
                             result = "Failed to acquire license - all are currently in use";
@@ -217,13 +215,13 @@ namespace SolsaVan.Licensing
                     }
                     else
                     {
-                        error_text = $"Client connection string is corrupted from client {client_details.ID}";
-                        _logger.Error(error_text);
+                        message = $"Client connection string is corrupted from client {client_details.ID}";
+                        _logger.Error(message);
                         command_succeeded = false;
                         result = "Failed to acquire license - corrupt connection string";
                     }
 
-                    _auditDb.AddLicenseRequestLog(client_details, "CONNECT", error_text, pool.LicenseFileName, pool, command_succeeded, already_connected);
+                    _auditDb.AddLicenseRequestLog(client_details, "CONNECT", message, pool.LicenseFileName, pool, command_succeeded, already_connected);
                 }
             }
 
@@ -232,69 +230,69 @@ namespace SolsaVan.Licensing
 
         internal void Shutdown()
         {
-            _licensePool.ClearClients();
+            _licensePoolData.ClearClients();
         }
 
         internal void KillZombieClients()
         {
-            _licensePool.RemoveExpiredClients(_ZOMBIE_MINUTES);
+            _licensePoolData.RemoveExpiredClients(_ZOMBIE_MINUTES);
         }
 
         internal bool UpdateLicenseFile(int file_index, int license_count)
         {
-            return _licensePool.UpdateLicenseFile(file_index, license_count);
+            return _licensePoolData.UpdateLicenseFile(file_index, license_count);
         }
 
         internal bool RenewLicenseFile(int original_file_index, int new_file_index)
         {
-            return _licensePool.RenewLicenseFile(original_file_index, new_file_index);
+            return _licensePoolData.RenewLicenseFile(original_file_index, new_file_index);
         }
 
         internal bool DeleteLicenseFile(int file_index)
         {
-            return _licensePool.DeleteLicenseFile(file_index);
+            return _licensePoolData.DeleteLicenseFile(file_index);
         }
 
         internal int AddLicensePool(LicensePool new_pool)
         {
-            return _licensePool.AddLicensePool(new_pool);
+            return _licensePoolData.AddLicensePool(new_pool);
         }
 
         internal LicensePool GetLicensePoolByIndex(int pool_index)
         {
-            return _licensePool.Pools.FirstOrDefault(pool => pool.PoolIndex == pool_index);
+            return _licensePoolData.Pools.FirstOrDefault(pool => pool.PoolIndex == pool_index);
         }
 
         internal bool DeleteLicensePool(int pool_index)
         {
-            return _licensePool.DeleteLicensePool(pool_index);
+            return _licensePoolData.DeleteLicensePool(pool_index);
         }
 
         internal bool UpdateLicensePool(int pool_index, string pool_name, int license_file_index, int license_count, string notes)
         {
-            return _licensePool.UpdateLicensePool(pool_index, pool_name, license_file_index, license_count, notes);
+            return _licensePoolData.UpdateLicensePool(pool_index, pool_name, license_file_index, license_count, notes);
         }
 
         internal bool AddMachineToPool(int pool_index, string machine_name)
         {
-            return _licensePool.AddMachineToPool(pool_index, machine_name);
+            return _licensePoolData.AddMachineToPool(pool_index, machine_name);
         }
 
         internal bool RemoveMachineFromPool(int pool_index, string machine_name)
         {
-            return _licensePool.RemoveMachineFromPool(pool_index, machine_name);
+            return _licensePoolData.RemoveMachineFromPool(pool_index, machine_name);
         }
 
         internal bool PutMachineOnHold(string machine_name)
         {
-            return _licensePool.PutMachineOnHold(machine_name);
+            return _licensePoolData.PutMachineOnHold(machine_name);
         }
 
         internal bool TakeMachineOffHold(string machine_name)
         {
-            var machine = _licensePool.FindMachineOnHold(machine_name);
+            var machine = _licensePoolData.FindMachineOnHold(machine_name);
 
-            return (machine != null && _licensePool.ClearOnHold(machine));
+            return machine != null && _licensePoolData.ClearOnHold(machine);
         }
     }
 }

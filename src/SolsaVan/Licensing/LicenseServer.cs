@@ -245,9 +245,9 @@ namespace SolsaVan.Licensing
 
         private string[] GetOptionalParameters(string parameter_string, ClientDetails client_details)
         {
-            int skip_first = 5;
+            int skip_first = TcpMessage.CLIENT_DETAILS_FIELD_COUNT;
 
-            string[] parameters = parameter_string.SplitExtended(",", true, -1, StringComparison.CurrentCulture, '"').ToArray();
+            string[] parameters = parameter_string.SplitExtended(",", true, -1, StringComparison.CurrentCulture, '"');
             string[] return_parameters = new string[Math.Max(0, parameters.Length - skip_first)];
             int number = 0;
             for (int i = skip_first; i < parameters.Length; i++)

@@ -12,8 +12,8 @@ namespace SolsaVan.Net
 
         public string[] CommandParameters { get; private set; } = new string[]{};
         
-        public string ErrorDescription { get; private set; } = ("");
+        public string ErrorDescription { get; private set; } = "";
 
-        public string ReceivedText { get; private set; } = (""); //Useful for debugging to see the raw result back
+        public string ReceivedText { get; private set; } = ""; //Useful for debugging to see the raw result back
     }
 }

@@ -138,13 +138,13 @@ namespace SolsaVan.Net
 
             try
             {
-                string[] _localparams = new string[] { };
+                string[] received_parameters = new string[] { };
                 ErrorDescription = "";
 
                 //Send the basic command and retrieve the params that were sent back..
                 if (SendCommand(command_keyword, optional_parameters, ref received_text, ref command_succeeded,
-                    ref _localparams))
-                    CommandParameters = _localparams; //This will be the parameters that the server sent back, which can be different than what we sent..
+                    ref received_parameters))
+                    CommandParameters = received_parameters; //This will be the parameters that the server sent back, which can be different than what we sent..
                 else
                     CommandParameters = new string[] { };  //Nothing has been returned ie timeout while waiting for reply from server
             }

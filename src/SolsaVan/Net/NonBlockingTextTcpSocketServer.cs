@@ -12,7 +12,7 @@ namespace SolsaVan.Net
     i.e (listen, accept, receive...)
     */
 
-    internal partial class NonBlockingTextTcpSocketServer : TextTcpSocket 
+    internal class NonBlockingTextTcpSocketServer : TextTcpSocket 
     {
         private List<TextTcpSocket> _connectedClients = new List<TextTcpSocket>(256);
         private object _locker = new object();
@@ -72,17 +72,17 @@ namespace SolsaVan.Net
         //Returns the index that the new clien t was connected into
         public int ConnectPendingClients()
         {
-            int client_count = -1;
+            int new_client_index = -1;
 
             if (PendingConnectionRequest())
             {
                 lock (_locker)
                 {
-                    client_count = _connectedClients.Count; //Index of newly connected client..
+                    new_client_index = _connectedClients.Count; //Index of newly connected client..
                     _connectedClients.Add(new TextTcpSocket(TcpSocket.Accept()));
                 }
             }
-            return client_count;
+            return new_client_index;
         }
 
         public void DisconnectClient(int client_index)

@@ -121,9 +121,9 @@ namespace SolsaVan.Net
             return false;
         }
 
-        public int Send(string tcpWrite)
+        public int Send(string text)
         {
-            return TcpSocket.Send(_textEncoding.GetBytes(tcpWrite));
+            return TcpSocket.Send(_textEncoding.GetBytes(text));
         }
 
         public void Disconnect()

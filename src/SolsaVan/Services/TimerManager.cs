@@ -19,26 +19,25 @@ namespace SolsaVan.Services
     {
         private readonly static ILogger _logger = LogManager.GetCurrentClassLogger();
         private Timer _timer;
-        private readonly IEnumerable<ITimerAction> _timerAction;
+        private readonly IEnumerable<ITimerAction> _timerActions;
         private int _timer_period_seconds = 0;
 
-        public TimerManager(IEnumerable<ITimerAction> timerAction, TimerManagerConfiguration timerManagerConfiguration)
+        public TimerManager(IEnumerable<ITimerAction> timerActions, TimerManagerConfiguration timerManagerConfiguration)
         {
             _logger.Debug("Initialising timer manager with {0} second period and {1} second startup timeout", timerManagerConfiguration.TimerPeriodSeconds, timerManagerConfiguration.InitialPeriodSeconds);
-            _timerAction = timerAction;
+            _timerActions = timerActions;
             _timer_period_seconds = timerManagerConfiguration.TimerPeriodSeconds;
             _timer = new Timer(TimerActionCallback, null, timerManagerConfiguration.InitialPeriodSeconds * 1000, Timeout.Infinite);
         }
 
         private void TimerActionCallback(object state)
         {
-            foreach (var action in _timerAction)
+            foreach (var action in _timerActions)
             {
                 try
                 {
-                    var _action = action;
-                    _logger.Debug("Running timed action '" + _action.Name + "'");
-                    _action.DoTimerAction();
+                    _logger.Debug("Running timed action '" + action.Name + "'");
+                    action.DoTimerAction();
                 }
                 catch (Exception ex)
                 {

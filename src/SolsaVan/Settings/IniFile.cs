@@ -13,10 +13,10 @@ namespace SolsaVan.Settings
     public class IniFile
     {
         private static ILogger _logger = LogManager.GetCurrentClassLogger();
-        private static readonly char[] EQUALS_SYMBOL = new char[1] { '=' };
-        private static readonly char[] QUOTE_CHARS = new char[2] { '"', '\'' };
+        private static readonly char[] EQUALS_SYMBOL = new[] { '=' };
+        private static readonly char[] QUOTE_CHARS = new[] { '"', '\'' };
         private static Regex SECTION_PATTERN = new Regex("^\\[(?<Section>[^\\[\\]]+)\\]$", RegexOptions.Compiled);
-        private static byte[] BYTES_32 = Encoding.ASCII.GetBytes("REPLACE_WITH_32_BYTE_SECRET_KEY!");
+        private static byte[] ENCRYPTION_KEY = Encoding.ASCII.GetBytes("REPLACE_WITH_32_BYTE_SECRET_KEY!");
         private static int SHORT_SIZE = 2;
         private string _iniFilePath;
         private List<string> _errors;
@@ -28,7 +28,7 @@ namespace SolsaVan.Settings
         {
             get
             {
-                return (IEnumerable<string>)this._errors;
+                return this._errors;
             }
         }
 
@@ -51,12 +51,7 @@ namespace SolsaVan.Settings
 
         protected IniLine GetSection(string section)
         {
-            return this._lines.FirstOrDefault<IniLine>((Func<IniLine, bool>)(item =>
-            {
-                if (item.Type == LineType.Section)
-                    return item.Section == section;
-                return false;
-            }));
+            return this._lines.FirstOrDefault(item => item.Type == LineType.Section && item.Section == section);
         }
 
         protected void AddSection(string section)
@@ -108,21 +103,17 @@ namespace SolsaVan.Settings
             var fullKey = IniFile.GenerateFullKey(section, key);
             if (!this._values.ContainsKey(fullKey))
             {
-                var sectionLines = this.GetSection(section);
-                if (sectionLines == null)
+                var sectionLine = this.GetSection(section);
+                if (sectionLine == null)
                 {
-                    IniFile._logger.Debug("Adding IniFile section {0} {1}", new object[2]
-                    {
-            (object) section,
-            (object) this.GetHashCode()
-                    });
+                    IniFile._logger.Debug("Adding IniFile section {0} {1}", section, this.GetHashCode());
                     this.AddSection(section);
-                    sectionLines = this.GetSection(section);
+                    sectionLine = this.GetSection(section);
                 }
-                int index;
-                for (index = sectionLines.Lines.Count; index > 0 && (sectionLines.Lines[index - 1].Type == LineType.Comment || sectionLines.Lines[index - 1].Type == LineType.Blank); --index)
-                    ;
-                sectionLines.Lines.Insert(index, new IniLine()
+                int index = sectionLine.Lines.Count;
+                while (index > 0 && (sectionLine.Lines[index - 1].Type == LineType.Comment || sectionLine.Lines[index - 1].Type == LineType.Blank))
+                    --index;
+                sectionLine.Lines.Insert(index, new IniLine()
                 {
                     Type = LineType.Setting,
                     Section = section,
@@ -177,15 +168,15 @@ namespace SolsaVan.Settings
                 var unencryptedBytes = Encoding.UTF8.GetBytes(plaintext);
 
                 // encrypt bytes
-                var encryptedData = new RijndaelManaged();
-                var cryptoTransformer = encryptedData.CreateEncryptor(BYTES_32, encryptedData.IV);
+                var rijndael = new RijndaelManaged();
+                var cryptoTransformer = rijndael.CreateEncryptor(ENCRYPTION_KEY, rijndael.IV);
                 var encryptedBytes = cryptoTransformer.TransformFinalBlock(unencryptedBytes, 0, unencryptedBytes.Length);
 
                 // bundle up encrypted bytes and IV
-                var cipherBytes = new byte[SHORT_SIZE + encryptedData.IV.Length + encryptedBytes.Length];
-                BitConverter.GetBytes(Convert.ToInt16(encryptedData.IV.Length)).CopyTo(cipherBytes, 0);
-                encryptedData.IV.CopyTo(cipherBytes, SHORT_SIZE);
-                encryptedBytes.CopyTo(cipherBytes, encryptedData.IV.Length + SHORT_SIZE);
+                var cipherBytes = new byte[SHORT_SIZE + rijndael.IV.Length + encryptedBytes.Length];
+                BitConverter.GetBytes(Convert.ToInt16(rijndael.IV.Length)).CopyTo(cipherBytes, 0);
+                rijndael.IV.CopyTo(cipherBytes, SHORT_SIZE);
+                encryptedBytes.CopyTo(cipherBytes, rijndael.IV.Length + SHORT_SIZE);
 
                 // base64 encode the encrypted data
                 return Convert.ToBase64String(cipherBytes);
@@ -205,7 +196,7 @@ namespace SolsaVan.Settings
                 var cipherBytes = Convert.FromBase64String(ciphertext);
 
                 // extract the bytes containing the random rgbIV.  
-                var decryptedData = new RijndaelManaged();
+                var rijndael = new RijndaelManaged();
 
                 Int16 rgbIVLength = BitConverter.ToInt16(cipherBytes, 0);
 
@@ -216,7 +207,7 @@ namespace SolsaVan.Settings
                 Array.Copy(cipherBytes, SHORT_SIZE, IV, 0, rgbIVLength);
 
                 // decrypt the encrypted text
-                var cryptoTransformer = decryptedData.CreateDecryptor(BYTES_32, IV);
+                var cryptoTransformer = rijndael.CreateDecryptor(ENCRYPTION_KEY, IV);
                 var decryptedBytes = cryptoTransformer.TransformFinalBlock(cipherBytes, SHORT_SIZE + rgbIVLength, cipherBytes.Length - (SHORT_SIZE + rgbIVLength));
 
                 // convert the decrypted bytes to a UTF8 string
@@ -239,30 +230,23 @@ namespace SolsaVan.Settings
             }
             catch (FileNotFoundException ex)
             {
-                IniFile._logger.Error((Exception)ex, "Could not find settings file {0}", new object[1]
-                {
-          (object) this._iniFilePath
-                });
-                this._errors.Add(string.Format("File not found '{0}'", (object)this._iniFilePath));
+                IniFile._logger.Error(ex, "Could not find settings file {0}", this._iniFilePath);
+                this._errors.Add(string.Format("File not found '{0}'", this._iniFilePath));
                 return false;
             }
             catch (Exception ex)
             {
-                IniFile._logger.Error(ex, "Error loading settings file {0}", new object[1]
-                {
-          (object) this._iniFilePath
-                });
-                this._errors.Add(string.Format("Error loading INI file '{0}': {1}", (object)this._iniFilePath, (object)ex.Message));
+                IniFile._logger.Error(ex, "Error loading settings file {0}", this._iniFilePath);
+                this._errors.Add(string.Format("Error loading INI file '{0}': {1}", this._iniFilePath, ex.Message));
                 return false;
             }
             this._lines = new List<IniLine>(sourceLines.Length);
             this._values = new Dictionary<string, string>(sourceLines.Length);
-            string line = "";
             List<IniLine> currentLines = this._lines;
             string section = "";
             for (int index = 0; index < sourceLines.Length; ++index)
             {
-                line = sourceLines[index];
+                string line = sourceLines[index];
                 IniLine lineObj = new IniLine()
                 {
                     Text = line
@@ -306,7 +290,7 @@ namespace SolsaVan.Settings
                         lineObj.Type = LineType.Invalid;
                 }
                 if (lineObj.Type == LineType.Invalid)
-                    this._errors.Add(string.Format("Invalid line in file: line {0} '{1}'", (object)(index + 1), (object)lineObj.Text));
+                    this._errors.Add(string.Format("Invalid line in file: line {0} '{1}'", index + 1, lineObj.Text));
                 if (lineObj.Type == LineType.Section)
                     this._lines.Add(lineObj);
                 else
@@ -319,11 +303,7 @@ namespace SolsaVan.Settings
         {
             if (string.IsNullOrEmpty(filePath))
                 filePath = this._iniFilePath;
-            IniFile._logger.Debug("Saving settings file '{0}' {1}", new object[2]
-            {
-        (object) Path.GetFileName(filePath),
-        (object) this.GetHashCode()
-            });
+            IniFile._logger.Debug("Saving settings file '{0}' {1}", Path.GetFileName(filePath), this.GetHashCode());
             bool saved = false;
             List<string> contents = new List<string>();
             this.WriteSection(contents, "", this._lines);
@@ -334,7 +314,7 @@ namespace SolsaVan.Settings
                 try
                 {
                     File.Delete(destFileName);
-                    File.WriteAllLines(destFileName, (IEnumerable<string>)contents, Encoding.UTF8);
+                    File.WriteAllLines(destFileName, contents, Encoding.UTF8);
                     File.Delete(backupFileName);
                     if (File.Exists(filePath))
                         File.Move(filePath, backupFileName);
@@ -369,9 +349,9 @@ namespace SolsaVan.Settings
 
                     case LineType.Setting:
                         if (this._values.ContainsKey(lineObj.FullKey))
-                            contents.Add(string.Format("    {0}={1}", (object)lineObj.Key, (object)this._values[lineObj.FullKey]));
+                            contents.Add(string.Format("    {0}={1}", lineObj.Key, this._values[lineObj.FullKey]));
                         else
-                            contents.Add(string.Format("    {0}={1}", (object)lineObj.Key, (object)lineObj.Value));
+                            contents.Add(string.Format("    {0}={1}", lineObj.Key, lineObj.Value));
                         break;
                 }
             }
