@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using PriraTor.AuthorityServer.Contracts.Models;
 using PriraTor.AuthorityServer.Contracts.Request;
+using PriraTor.Primitives.Extensions;
 using SolsaVan.Licensing;
 using SolsaVan.Settings;
 using Newtonsoft.Json;
@@ -48,7 +49,10 @@ namespace PriraTor.AuthorityServer.Database
         public bool DoMigrations(int migration_number)
         {
             var retVal = true;
-            if(retVal && (migration_number < 1120 || !SqliteUtils.TableExists(GetConnection(), "LicenseRequestLog")))
+            var tableExists = false;
+            if (migration_number >= 1120)
+                using (var conn = GetConnection()) tableExists = SqliteUtils.TableExists(conn, "LicenseRequestLog");
+            if(retVal && !tableExists)
             {
                 retVal &= CreateLicenseRequestLogTables();
             }
@@ -146,6 +150,7 @@ namespace PriraTor.AuthorityServer.Database
             catch (Exception e)
             {
                 _logger.Error("GetAllLicenseRequestLog: SQL error. {0}", e.Message);
+                throw;
             }
             return licenseRequestLog;
         }
@@ -275,9 +280,9 @@ namespace PriraTor.AuthorityServer.Database
                     var connectedTimeSpan = line.ConnectedTimeSpan == default ? "" : line.ConnectedTimeSpan.ToString();
                     var attempts = (line.ConnectionAttempts == 0 ? "" : line.ConnectionAttempts.ToString());
                     var onHoldReleased = line.OnHoldReleased==default ? "" : line.OnHoldReleased.LocalDateTime.AddHours(line.OnHoldReleased.Offset.TotalHours).ToString();
-                    csvData.AppendLine(string.Join(",", line.Type, line.LicensePoolName, line.LicenseFileName, line.LicenseCount, line.SeatNumber, 
+                    csvData.AppendLine(string.Join(",", new object[] { line.Type, line.LicensePoolName, line.LicenseFileName, line.LicenseCount, line.SeatNumber, 
                         line.MachineName, line.DomainName, line.UserName, connected, disconnected, connectedTimeSpan, 
-                        attempts, onHoldReleased));
+                        attempts, onHoldReleased }.Select(CsvField)));
                 }
             }
             catch(Exception e)
@@ -286,6 +291,15 @@ namespace PriraTor.AuthorityServer.Database
                 throw;
             }
             return csvData.ToString();
+        }
+
+        /// <summary>
+        ///     A CSV field: quoted, with its quotes doubled, when it holds a comma, a quote or a line break
+        /// </summary>
+        private static string CsvField(object value)
+        {
+            var text = Convert.ToString(value);
+            return text.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? text : text.Replace("\"", "\"\"").SurroundWithQuotes("\"");
         }
         public LicensesReport GetLicenseLogStatistics(DateTime? startDate, DateTime? endDate)
         {
@@ -423,6 +437,7 @@ namespace PriraTor.AuthorityServer.Database
             catch (Exception ex)
             {
                 _logger.Error(ex, "Error creating license report");
+                throw;
             }
             return response;
         }

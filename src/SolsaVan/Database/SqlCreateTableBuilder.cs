@@ -47,7 +47,7 @@ namespace SolsaVan.Database
                 string theCol = "[" + col.ColumnName + "] " + col.ColumnType;
                 theCol += col.Required ? " NOT NULL" : "";
                 theCol += col.Unique ? " UNIQUE" : "";
-                theCol += theCol == "[$$ID] INTEGER" ? "  PRIMARY KEY" : "";
+                theCol += theCol.Equals("[$$ID] INTEGER", StringComparison.OrdinalIgnoreCase) ? "  PRIMARY KEY" : "";
                 theCol += string.IsNullOrEmpty(col.DefaultValue) ? "" : " DEFAULT " + col.DefaultValue;
                 columns.Add(theCol);
             }
@@ -103,11 +103,11 @@ namespace SolsaVan.Database
                         theCol.ColumnType = match.Groups["type"].Value;
 
                         string options = match.Groups["options"].Value;
-                        if (options.Contains("NOT NULL"))
+                        if (options.IndexOf("NOT NULL", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             theCol.Required = true;
                         }
-                        if (options.Contains("UNIQUE"))
+                        if (options.IndexOf("UNIQUE", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             theCol.Unique = true;
                         }

@@ -372,8 +372,9 @@ namespace SolsaVan.Database
                                         FROM ThroughputQuotaAlerts tqa
                                         INNER JOIN ThroughputCounters tc
                                         ON tqa.CounterID = tc.iD
-                                        WHERE tqa.AlertSent = 0
+                                        WHERE tqa.AlertSent = 0 OR @include_already_sent
                                         ORDER BY tqa.CounterID, tqa.QuotaThreshold ";
+                    cmd.Parameters.AddWithValue("@include_already_sent", SqliteUtils.BooleanToSqlValue(include_already_sent));
 
                     using(var reader = cmd.ExecuteReader()){
 
@@ -2002,6 +2003,7 @@ namespace SolsaVan.Database
                 {
                     _logger.Error(ex, "Error deleting ID Counter");
                     transaction.Rollback();
+                    return false;
                 }
             }
 
@@ -2243,6 +2245,7 @@ namespace SolsaVan.Database
                 {
                     _logger.Error(ex, "Error deleting timed reset ID Counter");
                     transaction.Rollback();
+                    return false;
                 }
             }
 
@@ -3070,6 +3073,7 @@ namespace SolsaVan.Database
                 }catch(Exception ex){
                     _logger.Error(ex, "Error putting machine on hold '{0}' to database", machineName);
                     transaction.Rollback();
+                    return false;
                 }
 
             }

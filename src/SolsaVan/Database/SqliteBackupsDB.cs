@@ -111,7 +111,7 @@ namespace SolsaVan.Database
 
         public Backup UpdateBackup(UpdateBackupRequest updateBackupRequest)
         {
-            var backup = GetBackup(updateBackupRequest.Id);
+            var backup = GetBackup(updateBackupRequest.Id) ?? throw new ArgumentException("No such backup: " + updateBackupRequest.Id);
             WriteBackup(backup, updateBackupRequest, @"UPDATE Backups SET Name = @name, Location = @location, ConfigurationJSON = @configuration,
                                                        ScheduleConfigurationJSON = @schedule, NextRun = @next_run, NotificationEmailAddress = @email,
                                                        SendSuccessEmails = @send_success, RunLimit = @run_limit WHERE ID = @id");
@@ -177,6 +177,7 @@ namespace SolsaVan.Database
                 {
                     _logger.Error(ex, "Error updating backup run time");
                     transaction.Rollback();
+                    throw new ArgumentException(ex.Message);
                 }
             }
 
@@ -203,6 +204,7 @@ namespace SolsaVan.Database
                 {
                     _logger.Error(ex, "Error deleting backup");
                     transaction.Rollback();
+                    throw new ArgumentException(ex.Message);
                 }
             }
         }
@@ -234,6 +236,7 @@ namespace SolsaVan.Database
                 {
                     _logger.Error(ex, "Error adding backup run");
                     transaction.Rollback();
+                    throw new ArgumentException(ex.Message);
                 }
             }
 
