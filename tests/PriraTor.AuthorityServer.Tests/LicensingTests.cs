@@ -152,7 +152,7 @@ namespace PriraTor.AuthorityServer.Tests
             Assert.Contains(status["licenseFiles"], f => (int)f["fileIndex"] == file);
 
             Assert.Equal(HttpStatusCode.NoContent, _ann.DeleteAsync("api/v1/licensing/on-hold/machines/" + me).Result.StatusCode);
-            Assert.Equal(HttpStatusCode.InternalServerError, _ann.PutAsync("api/v1/licensing/on-hold/machines/" + me, new StringContent("", System.Text.Encoding.UTF8, "application/json")).Result.StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, _server.Client().PostAsync("api/v1/licensing/GetFile", new StringContent("", System.Text.Encoding.UTF8, "application/json")).Result.StatusCode);
             Assert.DoesNotContain(ServerFixture.Read(_server.Client().GetAsync("api/v1/licensing/status").Result)["onHold"], e => (string)e["machineName"] == me);
         }
 

@@ -288,8 +288,8 @@ namespace SolsaVan.Controllers
         [Route("on-hold/machines/{machineName}", Name = "PutMachineOnHold"), HttpPut, Authorize]
         public IActionResult PutMachineOnHold(string machineName, [FromBody] Machine machine)
         {
-            _logger.Debug("LicenseController: PutMachineOnHold '{0}'", machine.MachineName);
-            if (_licenseManager.PutMachineOnHold(machine.MachineName))
+            _logger.Debug("LicenseController: PutMachineOnHold '{0}'", machineName);
+            if (_licenseManager.PutMachineOnHold(machineName))
             {
                 return StatusCode(204);
             }

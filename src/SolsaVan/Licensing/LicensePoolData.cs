@@ -293,7 +293,6 @@ namespace SolsaVan.Licensing
 
             MaxPoolIndex = Pools.Count;
             OnHold = LicenseDB.GetAllOnHoldMachines();
-            OnHold.Add(new OnHoldEntry { MachineName = "a" });
 
             // PART ONE: IS THERE A NEW FILE?
             try

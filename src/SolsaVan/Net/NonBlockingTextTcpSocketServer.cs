@@ -92,5 +92,17 @@ namespace SolsaVan.Net
         }
 
         #endregion
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                lock (_locker)
+                {
+                    _connectedClients.ForEach(client => client.Dispose());
+                }
+            }
+            base.Dispose(disposing);
+        }
     }
 }
