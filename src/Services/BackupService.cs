@@ -150,7 +150,7 @@ namespace PriraTor.AuthorityServer.Services
 
                     Directory.CreateDirectory(tempPath);
 
-                    backupRun.Errors += CreateBackupFile(backupRun.Errors, items, tempPathDirInfo, zipDirectory);
+                    backupRun.Errors = CreateBackupFile(backupRun.Errors, items, tempPathDirInfo, zipDirectory);
 
                     int directoryCount = Directory.GetDirectories(tempPath, "*", SearchOption.AllDirectories).Length;
                     int fileCount = Directory.GetFiles(tempPath, "*", SearchOption.AllDirectories).Length;
@@ -635,7 +635,7 @@ namespace PriraTor.AuthorityServer.Services
                 bodyBuilder.AppendLine("<li>" + item.DisplayName + "</li>");
             }
             bodyBuilder.AppendLine("</ul>");
-            bodyBuilder.AppendLine(string.Format("<p>Backup run: {0}</p>", backup.Created.ToLocalTime()));
+            bodyBuilder.AppendLine(string.Format("<p>Backup run: {0}</p>", backupRun.Created.ToLocalTime()));
             if (BackupHasSchedule(backup))
             {
                 bodyBuilder.AppendLine(string.Format("<p>Next scheduled time: {0}</p>", backup.NextRun.ToLocalTime()));

@@ -356,22 +356,27 @@ namespace SolsaVan.ConfigProfiles
                     catch (ArgumentNullException dlex)
                     {
                         _logger.Error(dlex, "ConfigProfileManager: profile root directory is invalid '{0}'", ProfileRoot);
+                        success = false;
                     }
                     catch ( DirectoryNotFoundException dnf )
                     {
                         _logger.Error(dnf, "ConfigProfileManager: profile root directory not found '{0}'", ProfileRoot);
+                        success = false;
                     }
                     catch ( PathTooLongException ptl)
                     {
                         _logger.Error(ptl, "ConfigProfileManager: path too long '{0}'", ProfileRoot);
+                        success = false;
                     }
                     catch ( UnauthorizedAccessException uaex)
                     {
                         _logger.Error(uaex, "ConfigProfileManager: no access to '{0}'", ProfileRoot);
+                        success = false;
                     }
                     catch (Exception ex)
                     {
                         _logger.Error(ex, "ConfigProfileManager: error reading '{0}'", ProfileRoot);
+                        success = false;
                     }
 
                     sw2.Stop();

@@ -70,7 +70,7 @@ namespace SolsaVan.Services
                     return false;
                 }
 
-                var email = new System.Net.Mail.MailMessage()
+                using var email = new System.Net.Mail.MailMessage()
                 {
                     From = new MailAddress(_settings.SmtpFromAddress, string.IsNullOrEmpty(_settings.SmtpFromName) ? "PriraTor Authority Server" : _settings.SmtpFromName),
                     Subject = Subject,
@@ -80,7 +80,7 @@ namespace SolsaVan.Services
 
                 email.To.Add(emailAddress);
 
-                var smtpClient = new SmtpClient(_settings.SmtpServer, _settings.SmtpPort)
+                using var smtpClient = new SmtpClient(_settings.SmtpServer, _settings.SmtpPort)
                 {
                     DeliveryMethod = SmtpDeliveryMethod.Network,
                 };

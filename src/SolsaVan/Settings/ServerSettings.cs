@@ -596,7 +596,7 @@ namespace SolsaVan.Settings
             public string Password { get; set; }
         }
 
-        private System.Collections.Generic.Dictionary<string, User> _users;
+        private System.Collections.Generic.Dictionary<string, User> _users = new System.Collections.Generic.Dictionary<string, User>();
 
         public void Load()
         {
